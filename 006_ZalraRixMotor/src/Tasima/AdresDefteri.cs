@@ -1,0 +1,17 @@
+namespace ZalraRix.Motor.Tasima;
+
+/// <summary>Yetkili bir bağlantı grubu (ör. "Mali Müşavirler").</summary>
+public sealed record AdresGrubu(long Id, string Ad , long ToplamCihaz = 0, long CevrimiciCihaz = 0);
+
+/// <summary>Lisans sahibine bağlanma yetkisi veren bir YÖNETİCİ.</summary>
+public sealed record AdresYetkilisi(long Id, string AltKullanici, string AdSoyad, bool Kapali);
+
+/// <summary>Kota kullanımı: KullanılanAdet / AboneAdet.</summary>
+public sealed record AdresLimiti(int Kullanilan, int Limit);
+
+/// <summary>Bulut "Adres Kaydı" defterinin tamamı.</summary>
+public sealed record AdresDefteri(List<AdresGrubu> Gruplar, AdresLimiti Limit, List<AdresYetkilisi> Yetkililer);
+
+/// <summary>Yeni bir Adres Kaydı eklerken gönderilen alanlar.</summary>
+public sealed record AdresKaydiGirdisi(string Ad, string CihazId, long? GrupId = null, string? Not = null,
+    string? Yetkili = null, string? Telefon = null, string? KayitliParola = null, bool BaglanirkenParolaSorma = true);
