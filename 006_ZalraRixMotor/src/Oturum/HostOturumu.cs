@@ -211,7 +211,7 @@ public sealed class HostOturumu : OturumTabani
                     var kare = _kodlayici.Kodla(goruntu, ekran);
                     if (kare is not null)
                     {
-                        await Kanal.GonderAsync(CerceveTipi.Ekran, kare.Yuk, Iptal);
+                        await Kanal.GonderAsync(CerceveTipi.EkranCercevesi, kare.Yuk, Iptal);
                         Interlocked.Increment(ref _kare);
                         Interlocked.Add(ref _ekranBayt, kare.Yuk.Length);
                     }
@@ -248,7 +248,7 @@ public sealed class HostOturumu : OturumTabani
                 }
                 // Bit 0x01 of the flags asks for a key frame even without a screen switch.
                 if ((bayraklar & 0x01) != 0) _kodlayici.AnahtarIste();
-                _istenenFps = Math.Clamp(fps, 0, 60);
+                _istenenFps = Math.Clamp((int)fps, 0, 60);
                 break;
             }
             case CerceveTipi.Fare:

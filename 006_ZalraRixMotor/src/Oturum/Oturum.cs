@@ -363,10 +363,10 @@ public sealed class ViewerOturumu : OturumTabani
     public static async Task<ViewerOturumu> BaglanAsync(IByteKanali kanal, DogrulamaSecenekleri secenek, IPanoErisimi? pano = null, CancellationToken iptal = default)
     {
         var k = await GuvenliKanal.ElSikisAsync(kanal, KanalRolu.Viewer, iptal);
-        // Any result other than Tamam disposes the handshaken channel before the exception is
+        // Any result other than Basarili disposes the handshaken channel before the exception is
         // thrown, so the caller never receives a half-open channel.
         var d = await ParolaDogrulama.ViewerDogrulaAsync(k, secenek.Iste, secenek.KodsuzKabul, iptal);
-        if (d != DogrulamaSonucu.Tamam)
+        if (d != DogrulamaSonucu.Basarili)
         {
             await k.DisposeAsync();
             throw new OturumHatasi(d switch
@@ -432,6 +432,6 @@ public sealed class ViewerOturumu : OturumTabani
 
     /// <summary>Ekran akışı denetim komutu: ekran seçimi, anahtar kare isteği, fps sınırı.</summary>
     public Task AkisKomutuGonderAsync(int ekran, bool anahtarKare = false, int azamiFps = 0)
-        => Kanal.GonderAsync(CerceveTipi.EkranIstegi,
+        => Kanal.GonderAsync(CerceveTipi.AkisKomutu,
             new[] { (byte)ekran, (byte)(anahtarKare ? 1 : 0), (byte)azamiFps }, Iptal);
 }

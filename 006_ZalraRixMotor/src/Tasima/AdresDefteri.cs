@@ -1,8 +1,5 @@
 namespace ZalraRix.Motor.Tasima;
 
-/// <summary>Yetkili bir bağlantı grubu (ör. "Mali Müşavirler").</summary>
-public sealed record AdresGrubu(long Id, string Ad , long ToplamCihaz = 0, long CevrimiciCihaz = 0);
-
 /// <summary>Lisans sahibine bağlanma yetkisi veren bir YÖNETİCİ.</summary>
 public sealed record AdresYetkilisi(long Id, string AltKullanici, string AdSoyad, bool Kapali);
 
