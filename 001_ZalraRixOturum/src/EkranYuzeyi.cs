@@ -65,8 +65,8 @@ public sealed class EkranYuzeyi : FrameworkElement
         // Tiles whose pixel data is shorter than width x height x 4 bytes are skipped, for example
         // 10x10 needs 400 bytes.
         if (d.Bgra.Length < d.Genislik * d.Yukseklik * 4) return; // incomplete tile update
-        _bmp.WritePixels(new Int32Rect(hedef.X, hedef.Y, hedef.Genislik, hedef.Yukseklik),
-            d.Bgra, d.Genislik * 4, kaynak.X, kaynak.Y);
+        _bmp.WritePixels(new Int32Rect(kaynak.X, kaynak.Y, hedef.Genislik, hedef.Yukseklik),
+            d.Bgra, d.Genislik * 4, hedef.X, hedef.Y);
     }
 
     protected override Size MeasureOverride(Size kullanilabilir)

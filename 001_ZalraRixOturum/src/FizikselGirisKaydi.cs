@@ -163,3 +163,24 @@ public static class FizikselGirisKaydi
         public nint extra;
     }
 }
+
+/// <summary>
+/// Son basmanın fiziksel olup olmadığını ve zamanını tutar; son basma enjekte değilse ve
+/// sureMs içinde olduysa giriş fiziksel sayılır. Saat dışarıdan verilir.
+/// </summary>
+public sealed class FizikselGirisDenetcisi(Func<long> saatMs, int sureMs)
+{
+    private long _zaman;
+    private bool _fiziksel;
+
+    public void BasmaKaydet(bool enjekte)
+    {
+        _zaman = saatMs();
+        _fiziksel = !enjekte;
+    }
+
+    /// <summary>
+    /// False until a press is recorded, so without working hooks the guarded controls stay shut.
+    /// </summary>
+    public bool SonGirisFizikselMi() => _fiziksel && saatMs() - _zaman <= sureMs;
+}
