@@ -26,7 +26,7 @@ public sealed class CihazDeposu
     }
 
     // Okuma ya da çözme başarısız olursa istisna değil null döner.
-    public CihazKimligi Yukle()
+    public CihazKimligi? Yukle()
     {
         try
         {

@@ -13,7 +13,7 @@ public sealed record HizmetHostYapilandirmasi(
     KaliciParolaKaydi KaliciParola,
     bool GozetimsizErisim)
 {
-    public static HizmetHostYapilandirmasi Yukle(string dosya)
+    public static HizmetHostYapilandirmasi? Yukle(string dosya)
     {
         try
         {

@@ -39,7 +39,7 @@ public sealed class KaliciParolaDeposu
         this.kapsam = kapsam;
     }
 
-    public KaliciParolaKaydi Yukle()
+    public KaliciParolaKaydi? Yukle()
     {
         try
         {

@@ -4,6 +4,7 @@ using ZalraRix.Hizmet.Windows;
 using ZalraRix.Ortak;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Yollar = ZalraRix.Hizmet.Windows.Yollar;
 
 // Exit codes: 2 for an invalid command, 0 for help and status, the installer result for service
 // commands, and 0 once the host stops.
@@ -50,7 +51,7 @@ static int Ap(string[] args)
         Path.Combine(AppContext.BaseDirectory, "yardimci", "ZalraRix.Yardimci.exe")
     }.FirstOrDefault(File.Exists) ?? cekirdekYardimciYolu;
     // A delegate, so hizmet-host.json is loaded again on every call rather than once at startup.
-    Func<HizmetHostYapilandirmasi> hostYapilandirmasi = () => HizmetHostYapilandirmasi.Yukle(Path.Combine(Yollar.Veri, "hizmet-host.json"));
+    Func<HizmetHostYapilandirmasi?> hostYapilandirmasi = () => HizmetHostYapilandirmasi.Yukle(Path.Combine(Yollar.Veri, "hizmet-host.json"));
     var builder = Host.CreateApplicationBuilder(args);
 
     builder.Services.AddWindowsService(o => o.ServiceName = "ZalraRixHizmet");

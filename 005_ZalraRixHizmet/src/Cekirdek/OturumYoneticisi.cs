@@ -5,7 +5,7 @@ using ZalraRix.Ortak;
 /// <summary>
 /// Yardımcı yaşam döngüsü: yardımcı kipi oturum durumundan + politikadan türetilir —
 /// kilitli/girişte = <see cref="YardimciKipi.Sistem"/> (ancak sistem-yardımcısı izni açıksa), etkin masaüstü =
-/// <see cref="YardimciKipi.Kullanici"/>. Süreci <see cref="ISurecBaslatici"/> ile yönetir; ölen yardımcıyı
+/// <see cref="YardimciKipi.KullaniciOturumu"/>. Süreci <see cref="ISurecBaslatici"/> ile yönetir; ölen yardımcıyı
 /// en çok N ardışık denemeyle yeniden başlatır. IPC boru adı ve belirteci her başlatmada tazelenir.
 /// </summary>
 public sealed class OturumYoneticisi
@@ -52,9 +52,9 @@ public sealed class OturumYoneticisi
     public static YardimciKipi? KipSec(OturumBilgisi oturum, GozetimsizPolitika politika) =>
         oturum.Durum switch
         {
-            OturumDurumu.Kilitli or OturumDurumu.Giris =>
+            OturumDurumu.Kilitli or OturumDurumu.GirisEkrani =>
                 politika.SistemYardimcisiIzni ? YardimciKipi.Sistem : null,
-            OturumDurumu.Etkin => YardimciKipi.Kullanici,
+            OturumDurumu.Etkin => YardimciKipi.KullaniciOturumu,
             _ => null,
         };
 

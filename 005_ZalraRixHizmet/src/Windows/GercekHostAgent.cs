@@ -69,7 +69,7 @@ public sealed class GercekHostAgent : IHostAgent
                     var sonuc = await karar.KararVerAsync(new Cekirdek.BaglantiIstegi(istek.OturumId, istek.Teknisyen, istek.Firma ?? "", true), iptal);
                     // An approved request is still refused while the bridge is not ready, so
                     // nothing waits here without a helper to take it.
-                    if (sonuc.Sonuc != BaglantiSonucu.Onaylandi || !_kopru.Hazir) return false;
+                    if (sonuc.Sonuc != KararSonucu.Kabul || !_kopru.Hazir) return false;
                     bekleyen[istek.OturumId] = istek;
                     return true;
                 },

@@ -2,6 +2,9 @@ using Microsoft.Win32;
 
 namespace ZalraRix.Hizmet.Windows;
 
+/// <summary>SAS gönderilebilir mi; değilse engelin müşteri politikası mı Windows ilkesi mi olduğu.</summary>
+public enum SasDurumu { Hazir, PoliticaIzinsiz, IlkeKapali }
+
 /// <summary>Ctrl+Alt+Del (SAS) gönderiminin denetim sonucu.</summary>
 public sealed record SasDenetimi(SasDurumu Durum, string Aciklama);
 

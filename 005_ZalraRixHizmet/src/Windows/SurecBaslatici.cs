@@ -94,7 +94,7 @@ public sealed class SurecBaslatici : ISurecBaslatici
                 };
                 // The path is quoted so spaces in Program Files do not split the command line.
                 // Only the mode appears here; the token goes through the environment.
-                var satir = $"\"{_yardimciYolu}\" --hizmet-yardimci --kip {kip}";
+                var satir = $"\"{_yardimciYolu}\" --hizmet-yardimci --kip={(kip == YardimciKipi.Sistem ? "sistem" : "kullanici")}";
                 // 0x08000400 is 0x08000000 (no window) plus 0x400 (Unicode environment). Without
                 // 0x400 the UTF-16 block would be read as ANSI.
                 if (!Native.CreateProcessAsUserW(yazmaç, null, satir, IntPtr.Zero, IntPtr.Zero, false,

@@ -46,7 +46,7 @@ public sealed class YardimciKoprusu
     private readonly IOturumSaglayici _oturumSaglayici;
     private readonly ISaglikGunlugu _gunluk;
 
-    private readonly Func<HizmetHostYapilandirmasi> _yapilandirma;
+    private readonly Func<HizmetHostYapilandirmasi?> _yapilandirma;
     /// <summary>
     /// Written by server loop threads and read by senders without a lock. Null means no channel is
     /// open.
@@ -55,7 +55,7 @@ public sealed class YardimciKoprusu
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, TaskCompletionSource<string>> _onaylar = new();
 
     public YardimciKoprusu(OturumYoneticisi oturum, IOturumSaglayici saglayici, ISaglikGunlugu gunluk,
-        Func<HizmetHostYapilandirmasi> yapilandirma)
+        Func<HizmetHostYapilandirmasi?> yapilandirma)
     {
         _oturumYoneticisi = oturum; _oturumSaglayici = saglayici; _gunluk = gunluk; _yapilandirma = yapilandirma;
     }
