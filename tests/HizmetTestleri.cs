@@ -249,13 +249,16 @@ public class HizmetTestleri
     [InlineData("gecersiz", 2, "Bilinmeyen komut: gecersiz")]
     public async Task Hizmet_programi_yardim_ve_gecersiz_komut(string komut, int kod, string cikti)
     {
-        var dll = Path.Combine(Path.GetDirectoryName(typeof(KomutAyristirici).Assembly.Location)!, "ZalraRix.Hizmet.dll");
+        // The test's own runtimeconfig and deps carry the hosting libraries (from the ASP.NET framework).
+        var klasor = Path.GetDirectoryName(typeof(KomutAyristirici).Assembly.Location)!;
         var bilgi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        bilgi.ArgumentList.Add(dll);
+        foreach (var a in new[] { "exec", "--runtimeconfig", Path.Combine(klasor, "ZalraRix.Testler.runtimeconfig.json"),
+                     "--depsfile", Path.Combine(klasor, "ZalraRix.Testler.deps.json"), Path.Combine(klasor, "ZalraRix.Hizmet.dll") })
+            bilgi.ArgumentList.Add(a);
         bilgi.ArgumentList.Add(komut);
         using var surec = Process.Start(bilgi)!;
         var cikis = surec.StandardOutput.ReadToEndAsync();
