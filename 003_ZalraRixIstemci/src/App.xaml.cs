@@ -322,7 +322,7 @@ public static class Program
                     case "--hizmet-kaldir":
                         // Exit code 5 means the process lacks administrator rights. Nothing is
                         // installed or removed.
-                        if (!ProgramVeriAcl.YoneticiMi())
+                        if (!ZalraRix.Hizmet.Windows.HizmetKurulum.YoneticiMi())
                         {
                             gunluk.Hata("Yönetici hakkı gerekir.");
                             return 5;

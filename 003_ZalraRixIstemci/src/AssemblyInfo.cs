@@ -1,7 +1,5 @@
 using System.Resources;
 using System.Runtime.InteropServices;
-using System.Windows;
 
 [assembly: ComVisible(false)]
-[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
 [assembly: NeutralResourcesLanguage("tr-TR")]

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using ZalraRix.Istemci.Sozlesmeler;
 using ZalraRix.Motor.Tasima;
 using ZalraRix.Ortak;

@@ -6,7 +6,7 @@ namespace ZalraRix.Istemci.Sozlesmeler;
 
 public interface IBaglantiYoneticisi
 {
-    BeklemeBilgisi Bekleme { get; }
+    BeklemeBilgisi? Bekleme { get; }
     Task<string> GeciciParolaYenileAsync(CancellationToken iptal = default);
 
     Task<BaglantiSonucu> BaglanAsync(string id, string parola, BaglantiModu mod,

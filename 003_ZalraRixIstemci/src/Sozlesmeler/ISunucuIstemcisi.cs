@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalraRix.Ortak.Sozlesmeler;
 
 namespace ZalraRix.Istemci.Sozlesmeler;
 
@@ -30,9 +29,9 @@ public interface ISunucuIstemcisi
     Task CihazSilAsync(string id, CancellationToken iptal = default);
 
     /// <summary>
-    /// The tuple holds the device id and whether it is on the main screen.
+    /// The tuple holds the device id and whether it is online.
     /// </summary>
-    event EventHandler<(string Id, bool AnaEkranda)>? CevrimiciDegisti;
+    event EventHandler<(string CihazId, bool Cevrimici)>? CevrimiciDegisti;
 
     Task<LisansBilgisi> LisansBilgisiAsync(CancellationToken iptal = default);
 

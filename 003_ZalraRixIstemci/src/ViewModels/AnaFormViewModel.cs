@@ -2,7 +2,6 @@ using System.Windows;
 using ZalraRix.Istemci.Kaynaklar;
 using ZalraRix.Istemci.Sozlesmeler;
 using ZalraRix.Istemci.Hizmetler;
-using ZalraRix.Istemci.Tanilama;
 using ZalraRix.Istemci.Yardimcilar;
 
 namespace ZalraRix.Istemci.ViewModels;

@@ -148,7 +148,7 @@ public sealed class CihazDuzenleViewModel : ViewModelTabani
         // The type is found by comparing the trimmed text with the localized group headings. Any
         // other text counts as Firma, and only Firma keeps the group name.
         var tur = grup == Metinler.Al("GrupYetkililer") ? GrupTuru.Yetkililer
-            : grup == Metinler.Al("GrupCalisma") ? GrupTuru.Calisma
+            : grup == Metinler.Al("GrupCalisma") ? GrupTuru.CalismaArkadaslari
             : grup == Metinler.Al("GrupMusteriler") ? GrupTuru.Musteriler
             : GrupTuru.Firma;
         // Editing starts from the existing record, so fields not on this form are kept. The

@@ -20,9 +20,10 @@ public sealed class MusteriListesiViewModel : ViewModelTabani
     /// <summary>
     /// Captured at construction, so the view model must be created on the UI thread for events to
     /// be marshalled. Off that thread the cast yields null and handlers run inline on whatever
-    /// thread raised them.
+    /// thread raised them. The type is matched by name so the constructor does not load WindowsBase.
     /// </summary>
-    private readonly SynchronizationContext? _baglam = SynchronizationContext.Current as DispatcherSynchronizationContext;
+    private readonly SynchronizationContext? _baglam =
+        SynchronizationContext.Current is { } b && b.GetType().Name == nameof(DispatcherSynchronizationContext) ? b : null;
 
     /// <summary>
     /// Shared by the search matching; grouping and sorting build an equivalent tr-TR ignore-case

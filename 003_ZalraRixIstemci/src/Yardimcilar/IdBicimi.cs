@@ -45,4 +45,11 @@ public static class IdBicimi
         if (!metin.All(c => char.IsAsciiDigit(c) || char.IsWhiteSpace(c))) { return false; }
         return Rakamlar(metin).Length == Hane;
     }
+
+    /// <summary>Geçerliyse yalnız rakamlarını verir; değilse false ve null.</summary>
+    public static bool Dogrula(string metin, out string? duzeltilmis)
+    {
+        duzeltilmis = Gecerli(metin) ? Rakamlar(metin) : null;
+        return duzeltilmis is not null;
+    }
 }
