@@ -51,8 +51,11 @@ public sealed class BoruSunucu
     /// hiçbir iletim yapılmaz).</param>
     public async Task CalistirAsync(Func<string, string?> isle, CancellationToken iptal, Func<Func<string, Task>, Task>? baglandi = null)
     {
-        // With one server instance, only one helper can be connected to this name at a time.
-        using var boru = NamedPipeServerStreamAcl.Create(
+        // With one server instance, only one helper can be connected to this name at a time. Pipe
+        // ACLs exist only on Windows; elsewhere (the tests) the pipe is made without one.
+        using var boru = !OperatingSystem.IsWindows()
+            ? new NamedPipeServerStream(_boruAdi, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096)
+            : NamedPipeServerStreamAcl.Create(
             _boruAdi, PipeDirection.InOut, maxNumberOfServerInstances: 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             inBufferSize: 4096, outBufferSize: 4096,
