@@ -147,8 +147,17 @@ public sealed class BoruIstemcisi
             var (ayar, arayuz) = Kopru.Devral(id);
             var yapilandirma = yapilandirma_ ?? throw new InvalidOperationException("Yapılandırma alınmadı.");
             var kanal = await RoleBaglantisi.AcAsync(new SunucuAyari(yapilandirma.Sunucu), id, "host", o.Belirtec, iptal);
-            var oturum = await HostOturumu.BaslatAsync(kanal, ayar,
-                new BaglantiBilgisi(id, o.Teknisyen ?? "", o.Firma ?? "", DateTime.UtcNow), iptal);
+            HostOturumu? oturum;
+            try
+            {
+                oturum = await HostOturumu.BaslatAsync(kanal, ayar,
+                    new BaglantiBilgisi(id, o.Teknisyen ?? "", o.Firma ?? "", DateTime.UtcNow), iptal);
+            }
+            catch
+            {
+                await kanal.DisposeAsync();
+                throw;
+            }
             if (oturum is null)
             {
                 gunluk_.Uyari("Oturum doğrulanamadı: " + id);
@@ -157,6 +166,12 @@ public sealed class BoruIstemcisi
             }
             await using (oturum)
             {
+                // Kes pressed while the password was being checked: the indicator is already gone.
+                if (Kopru.KesildiMi(id))
+                {
+                    await oturum.BaglantiyiHemenKesAsync("Müşteri bağlantıyı kesti");
+                    return;
+                }
                 var gosterge = arayuz!.GostergeAc(string.IsNullOrWhiteSpace(o.Teknisyen) ? "Teknisyen" : o.Teknisyen,
                     ayar, () => oturum.BaglantiyiHemenKesAsync("Müşteri bağlantıyı kesti"));
                 gunluk_.Bilgi("Oturum başladı: " + id);
