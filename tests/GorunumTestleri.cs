@@ -11,33 +11,34 @@ using ZalraRix.Istemci.ViewModels;
 
 namespace ZalraRix.Testler;
 
+/// <summary>Records what the view models ask of the window service; answers are set by the test.</summary>
+internal sealed class KayitliPencere : IPencereHizmeti
+{
+    public bool OnayCevabi = true;
+    public string? Pano;
+    public readonly List<string> Onaylar = [];
+    public bool GirisGoster() => false;
+    public void AnaFormGoster() { }
+    public Func<CihazDuzenleViewModel, bool> Duzenle = _ => false;
+    public bool CihazDuzenleGoster(CihazDuzenleViewModel vm) => Duzenle(vm);
+    public void AyarlarGoster() { }
+    public readonly List<string> Mesajlar = [];
+    public void Mesaj(string metin) => Mesajlar.Add(metin);
+    public bool Onayla(string metin) { Onaylar.Add(metin); return OnayCevabi; }
+    public string? ParolaIste(string baslik) => null;
+    public LisansCihazi? CihazSec(IReadOnlyList<LisansCihazi> cihazlar) => null;
+    public void PanoyaKopyala(string metin) => Pano = metin;
+    public string? PanodanOku() => Pano;
+    public void WebDestekAc() { }
+    public void AdresAc(string adres) { }
+}
+
 /// <summary>
 /// 003's windows: their XAML is read as plain XML and checked against the view models by
 /// reflection, and the view models' jobs run through the project's fakes; no WPF type is touched.
 /// </summary>
 public class GorunumTestleri
 {
-    /// <summary>Records what the view models ask of the window service; answers are set by the test.</summary>
-    private sealed class KayitliPencere : IPencereHizmeti
-    {
-        public bool OnayCevabi = true;
-        public string? Pano;
-        public readonly List<string> Onaylar = [];
-        public bool GirisGoster() => false;
-        public void AnaFormGoster() { }
-        public Func<CihazDuzenleViewModel, bool> Duzenle = _ => false;
-        public bool CihazDuzenleGoster(CihazDuzenleViewModel vm) => Duzenle(vm);
-        public void AyarlarGoster() { }
-        public void Mesaj(string metin) { }
-        public bool Onayla(string metin) { Onaylar.Add(metin); return OnayCevabi; }
-        public string? ParolaIste(string baslik) => null;
-        public LisansCihazi? CihazSec(IReadOnlyList<LisansCihazi> cihazlar) => null;
-        public void PanoyaKopyala(string metin) => Pano = metin;
-        public string? PanodanOku() => Pano;
-        public void WebDestekAc() { }
-        public void AdresAc(string adres) { }
-    }
-
     /// <summary>Records service requests and answers each with the given result.</summary>
     private sealed class KayitliHizmet(bool sonuc) : IHizmetYonetimi
     {

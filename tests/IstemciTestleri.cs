@@ -23,24 +23,6 @@ public sealed class IstemciTestleri : IClassFixture<UzakSunucuFiksturu>
 
     public IstemciTestleri(UzakSunucuFiksturu f) => _f = f;
 
-    /// <summary>Test double for the window service: confirms as told and records the messages.</summary>
-    private sealed class KayitliPencere : IPencereHizmeti
-    {
-        public readonly List<string> Mesajlar = [];
-        public void Mesaj(string metin) => Mesajlar.Add(metin);
-        public bool Onayla(string metin) => true;
-        public bool GirisGoster() => throw new NotSupportedException();
-        public void AnaFormGoster() => throw new NotSupportedException();
-        public bool CihazDuzenleGoster(CihazDuzenleViewModel vm) => throw new NotSupportedException();
-        public void AyarlarGoster() => throw new NotSupportedException();
-        public string? ParolaIste(string baslik) => throw new NotSupportedException();
-        public LisansCihazi? CihazSec(IReadOnlyList<LisansCihazi> cihazlar) => throw new NotSupportedException();
-        public void PanoyaKopyala(string metin) => throw new NotSupportedException();
-        public string? PanodanOku() => throw new NotSupportedException();
-        public void WebDestekAc() => throw new NotSupportedException();
-        public void AdresAc(string adres) => throw new NotSupportedException();
-    }
-
     /// <summary>Service management that always fails, as a refused elevation does.</summary>
     private sealed class BasarisizHizmet : IHizmetYonetimi
     {

@@ -100,7 +100,7 @@ public sealed class SunucuTestleri : IClassFixture<UzakSunucuFiksturu>
         Assert.Matches("^[1-9][0-9]{8}$", cihaz.Id);
         Assert.False(cihaz.Eslesmis);
 
-        var giris = new KaydedenGiris();
+        var giris = new KayitciGirisUygulayici();
         var hostAyar = new HostAyarlari
         {
             Parola = HostParolasi.Olustur("Host-Parola-1", 1000),
@@ -179,13 +179,5 @@ public sealed class SunucuTestleri : IClassFixture<UzakSunucuFiksturu>
         Assert.Equal((cihaz.Id, true, "musteri-1"), (bagli.Id, bagli.Eslesmis, bagli.MusteriId));
         await api.SurekliDestekKurAsync(bagli.Id, bagli.CihazAnahtari, "Kalici-Parola-1");
         await api.SurekliDestekKapatAsync(bagli.Id, bagli.CihazAnahtari);
-    }
-
-    private sealed class KaydedenGiris : IGirisUygulayici
-    {
-        public List<object> Olaylar { get; } = new();
-        public void Uygula(FareOlayi o, IReadOnlyList<EkranBilgisiOgesi> ekranlar) { lock (Olaylar) Olaylar.Add(o); }
-        public void Uygula(KlavyeOlayi o) { lock (Olaylar) Olaylar.Add(o); }
-        public void OzelTusUygula(OzelTus tus) { lock (Olaylar) Olaylar.Add(tus); }
     }
 }
