@@ -60,7 +60,16 @@ public sealed class PencereHizmeti : IPencereHizmeti
 
     public bool CihazDuzenleGoster(CihazDuzenleViewModel vm) => Diyalog(new CihazDuzenlePenceresi(vm));
 
-    public void AyarlarGoster() => Diyalog(new AyarlarPenceresi(_servisler.GetRequiredService<AyarlarViewModel>()));
+    public void AyarlarGoster()
+    {
+        var depo = _servisler.GetRequiredService<Sozlesmeler.IAyarDeposu>();
+        string onceki = depo.AyarlariYukle().SunucuAdresi;
+        // A saved new server address renews the REST client, so its requests go to the new server.
+        if (Diyalog(new AyarlarPenceresi(_servisler.GetRequiredService<AyarlarViewModel>())) &&
+            depo.AyarlariYukle().SunucuAdresi != onceki &&
+            _servisler.GetRequiredService<Sozlesmeler.ISunucuIstemcisi>() is Gercek.GercekSunucuIstemcisi gercek)
+            gercek.AdresiYenile();
+    }
 
     public void Mesaj(string metin) =>
         MessageBox.Show(Sahip, metin, Metinler.Al("UygulamaAdi"),
