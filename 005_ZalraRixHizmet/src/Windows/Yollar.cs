@@ -35,13 +35,6 @@ public static class Yollar
         Directory.CreateDirectory(Veri);
         var bilgi = new DirectoryInfo(Veri);
         var guvenlik = new System.Security.AccessControl.DirectorySecurity();
-        try
-        {
-            // Setting SYSTEM as owner can fail without the needed privilege; the ACL is still
-            // applied.
-            guvenlik.SetOwner(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null));
-        }
-        catch { }
         // Inherited rules are dropped, so only SYSTEM and Administrators get access.
         guvenlik.SetAccessRuleProtection(true, false);
         foreach (var tur in new[] { System.Security.Principal.WellKnownSidType.LocalSystemSid, System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid })
@@ -55,5 +48,15 @@ public static class Yollar
                 System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
         }
         bilgi.SetAccessControl(guvenlik);
+        try
+        {
+            // The owner is written on its own, after the ACL: making SYSTEM the owner can be
+            // refused without the needed privilege (ERROR_INVALID_OWNER for an elevated
+            // administrator), and then the Administrators owner stays.
+            var sahiplik = new System.Security.AccessControl.DirectorySecurity();
+            sahiplik.SetOwner(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null));
+            bilgi.SetAccessControl(sahiplik);
+        }
+        catch { }
     }
 }
