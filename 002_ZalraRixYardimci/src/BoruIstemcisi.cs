@@ -147,21 +147,11 @@ public sealed class BoruIstemcisi
             var (ayar, arayuz) = Kopru.Devral(id);
             var yapilandirma = yapilandirma_ ?? throw new InvalidOperationException("Yapılandırma alınmadı.");
             var kanal = await RoleBaglantisi.AcAsync(new SunucuAyari(yapilandirma.Sunucu), id, "host", o.Belirtec, iptal);
-            HostOturumu? oturum;
-            try
-            {
-                oturum = await HostOturumu.BaslatAsync(kanal, ayar,
-                    new BaglantiBilgisi(id, o.Teknisyen ?? "", o.Firma ?? "", DateTime.UtcNow), iptal);
-            }
-            catch
-            {
-                await kanal.DisposeAsync();
-                throw;
-            }
+            var oturum = await HostOturumu.BaslatAsync(kanal, ayar,
+                new BaglantiBilgisi(id, o.Teknisyen ?? "", o.Firma ?? "", DateTime.UtcNow), iptal);
             if (oturum is null)
             {
                 gunluk_.Uyari("Oturum doğrulanamadı: " + id);
-                await kanal.DisposeAsync();
                 return;
             }
             await using (oturum)

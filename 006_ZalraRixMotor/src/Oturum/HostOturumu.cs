@@ -134,6 +134,11 @@ public sealed class HostOturumu : OturumTabani
             }
         }
         catch (OperationCanceledException) when (!iptal.IsCancellationRequested) { dogrulandi = false; }
+        catch
+        {
+            await k.DisposeAsync();
+            throw;
+        }
         if (!dogrulandi)
         {
             // The secure channel is disposed here because no session takes ownership of it on

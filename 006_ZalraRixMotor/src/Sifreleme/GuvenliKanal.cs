@@ -34,8 +34,21 @@ public sealed class GuvenliKanal : IAsyncDisposable
         _alAes = new AesGcm(alAnahtari, EtiketBoyu);
     }
 
-    /// <summary>Açık anahtarları takas eder ve yön anahtarlarını türetir.</summary>
+    /// <summary>
+    /// Açık anahtarları takas eder ve yön anahtarlarını türetir. El sıkışma başarısız olursa
+    /// (süre, iptal, bozuk çerçeve) kanal kapatılır; onu sahiplenecek bir oturum yoktur.
+    /// </summary>
     public static async Task<GuvenliKanal> ElSikisAsync(IByteKanali kanal, KanalRolu rol, CancellationToken iptal)
+    {
+        try { return await AnahtarTakasAsync(kanal, rol, iptal); }
+        catch
+        {
+            await kanal.DisposeAsync();
+            throw;
+        }
+    }
+
+    private static async Task<GuvenliKanal> AnahtarTakasAsync(IByteKanali kanal, KanalRolu rol, CancellationToken iptal)
     {
         using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var benim = ecdh.PublicKey.ExportSubjectPublicKeyInfo();
