@@ -94,7 +94,7 @@ public sealed class GercekBaglantiYoneticisi : IBaglantiYoneticisi, IAsyncDispos
         var b = new HostBaglantisi(new SunucuAyari(kimlik.Sunucu), kimlik.Id, kimlik.CihazAnahtari, HostAyarlari,
             CihazKayitci.Surum)
         {
-            GozetimsizErisim = _gozetimsiz,
+            GozetimsizErisim = HostKarar.OtomatikKabul(new HostDurumu(KaliciParolaVar, _gozetimsiz)),
             KararVer = i => _host.IzinIsteAsync(i.Teknisyen, i.Firma ?? ""),
             KodluKararVer = (i, kod) => _host.KodluIzinIsteAsync(i.Teknisyen, i.Firma ?? "", kod.Kod),
         };
@@ -161,7 +161,7 @@ public sealed class GercekBaglantiYoneticisi : IBaglantiYoneticisi, IAsyncDispos
     {
         _gozetimsiz = acik;
         ParolayiUygula();
-        if (_baglanti is not null) _baglanti.GozetimsizErisim = acik;
+        if (_baglanti is not null) _baglanti.GozetimsizErisim = HostKarar.OtomatikKabul(new HostDurumu(KaliciParolaVar, acik));
     }
 
     public Task<BaglantiSonucu> BaglanAsync(string id, string parola, BaglantiModu mod, CancellationToken iptal = default)
@@ -179,7 +179,7 @@ public sealed class GercekBaglantiYoneticisi : IBaglantiYoneticisi, IAsyncDispos
         CancellationToken iptal)
     {
         var temiz = IdBicimi.Rakamlar(id);
-        if (temiz.Length != 9) return new BaglantiSonucu(false, Metinler.Al("HataIdGecersiz"));
+        if (temiz.Length != IdBicimi.Hane) return new BaglantiSonucu(false, Metinler.Al("HataIdGecersiz"));
         if (temiz == _kimlik?.Id) return new BaglantiSonucu(false, Metinler.Al("HataKendiCihaz"));
         var musteri = IdBicimi.Bicimle(temiz);
         ViewerOturumu v;
