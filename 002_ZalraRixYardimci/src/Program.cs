@@ -3,6 +3,7 @@ using ZalraRix.Istemci.Hizmetler;
 using ZalraRix.Motor.Oturum;
 using ZalraRix.Ortak;
 using SurecBaslatici = ZalraRix.Hizmet.Windows.SurecBaslatici;
+using YardimciIletisi = ZalraRix.Hizmet.Windows.YardimciIletisi;
 
 namespace ZalraRix.Yardimci;
 
@@ -52,8 +53,7 @@ public static class Program
     /// <summary><c>&lt;id&gt; &lt;ad&gt;</c> biçimini ilk boşlukta böler; id hiçbir zaman null değildir.</summary>
     public static (string id, string? ad) Ayir(string? arguman)
     {
-        var s = arguman ?? "";
-        var i = s.IndexOf(' ');
-        return i < 0 ? (s, null) : (s[..i], s[(i + 1)..]);
+        var (id, ad) = YardimciIletisi.Ayir(arguman ?? "");
+        return (id, ad.Length == 0 ? null : ad);
     }
 }

@@ -51,7 +51,7 @@ static int Ap(string[] args)
         Path.Combine(AppContext.BaseDirectory, "yardimci", "ZalraRix.Yardimci.exe")
     }.FirstOrDefault(File.Exists) ?? cekirdekYardimciYolu;
     // A delegate, so hizmet-host.json is loaded again on every call rather than once at startup.
-    Func<HizmetHostYapilandirmasi?> hostYapilandirmasi = () => HizmetHostYapilandirmasi.Yukle(Path.Combine(Yollar.Veri, "hizmet-host.json"));
+    Func<HizmetHostYapilandirmasi?> hostYapilandirmasi = () => HizmetHostYapilandirmasi.Yukle(Yollar.HizmetHost);
     var builder = Host.CreateApplicationBuilder(args);
 
     builder.Services.AddWindowsService(o => o.ServiceName = "ZalraRixHizmet");

@@ -37,14 +37,15 @@ public static class YardimciGuvenligi
     {
         if (string.IsNullOrWhiteSpace(yardimciYolu)) return (false, "Yardımcı yolu boş.");
         var tam = Path.GetFullPath(yardimciYolu);
-        foreach (var kok in kokler)
-        {
-            var k = Path.TrimEndingDirectorySeparator(Path.GetFullPath(kok));
-            if (tam.StartsWith(k + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                return (true, "");
-        }
-        return (false, $"Yardımcı izinli bir kökte değil: {tam}.");
+        return KokBul(tam, kokler) is null ? (false, $"Yardımcı izinli bir kökte değil: {tam}.") : (true, "");
     }
+
+    /// <summary>Tam yolun altında bulunduğu izinli kök; yoksa null.</summary>
+    public static string? KokBul(string dosya, IEnumerable<string> kokler) =>
+        // The root is compared with one separator added. So "C:\Program Files" does not match
+        // "C:\Program FilesX\a.exe". The comparison ignores case, as Windows paths do.
+        kokler.Select(Path.GetFullPath).Select(k => Path.TrimEndingDirectorySeparator(k))
+                        .FirstOrDefault(k => dosya.StartsWith(k + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>İlk başarısız denetimin nedeniyle <see cref="YardimciDenetimHatasi"/> atar; hepsi geçerse döner.</summary>
     public static void KararVer(bool yolIzinli, string yolNedeni, bool sahipGuvenilir, bool izinYeterli, bool ozetEslesti)

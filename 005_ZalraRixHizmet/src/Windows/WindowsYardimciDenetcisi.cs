@@ -102,10 +102,7 @@ public sealed class WindowsYardimciDenetcisi : IYardimciDenetcisi
     private static IEnumerable<string> Zincir(string dosya, string[] kokler)
     {
         yield return dosya;
-        // The root is compared with one separator added. So "C:\Program Files" does not match
-        // "C:\Program FilesX\a.exe". The comparison ignores case, as Windows paths do.
-        var kok = kokler.Select(Path.GetFullPath).Select(k => Path.TrimEndingDirectorySeparator(k))
-                        .FirstOrDefault(k => dosya.StartsWith(k + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+        var kok = YardimciGuvenligi.KokBul(dosya, kokler);
         var klasor = Path.GetDirectoryName(dosya);
         // When no root matches, the walk goes up to the drive root and checks every level.
         while (!string.IsNullOrEmpty(klasor))

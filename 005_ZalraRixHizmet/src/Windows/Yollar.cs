@@ -9,6 +9,7 @@ public static class Yollar
     /// </summary>
     public static string Veri => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ZalraRix");
     public static string Politika => Path.Combine(Veri, "politika.json");
+    public static string HizmetHost => Path.Combine(Veri, "hizmet-host.json");
     public static string PolitikaAnahtari => Path.Combine(Veri, "politika.anahtar");
     public static string GunlukKlasoru => Path.Combine(Veri, "gunluk");
     public static string YardimciOzeti => Path.Combine(Veri, "yardimci.sha256");
