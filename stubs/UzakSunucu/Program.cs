@@ -121,7 +121,7 @@ public static class Program
                     string id;
                     do id = RandomNumberGenerator.GetInt32(100_000_000, 1_000_000_000).ToString();
                     while (d.Cihazlar.ContainsKey(id));
-                    d.Cihazlar[id] = cihaz = new Cihaz(id, Belirtec(), g.MakineAdi);
+                    d.Cihazlar[id] = cihaz = new Cihaz(id, Belirtec());
                 }
                 cihaz.MusteriId = musteri ?? cihaz.MusteriId;
                 cihaz.Surum = g.Surum ?? cihaz.Surum;
@@ -172,16 +172,13 @@ public static class Program
             {
                 if (!d.Cihazlar.TryGetValue(g.Id, out var cihaz) || cihaz.Anahtar != g.CihazAnahtari) return Hata(401, "kimlik-gecersiz");
                 if (cihaz.MusteriId is null) return Hata(409, "musteri-bagi-yok");
-                cihaz.SurekliDestek = islem == "kur";
-                cihaz.KaliciParola = cihaz.SurekliDestek ? g.KaliciParola : null;
                 return Results.NoContent();
             }
         });
 
         app.MapPost("/api/oturum-ozeti", (HttpContext c, OzetIstegi g) =>
         {
-            if (Yetki(c) is not { } h) return Hata(401, "yetkisiz");
-            lock (d) d.Ozetler.Add((h, g, DateTime.UtcNow));
+            if (Yetki(c) is null) return Hata(401, "yetkisiz");
             return Results.NoContent();
         });
 
@@ -327,16 +324,13 @@ internal sealed record HostIletisi(string? Id, string? Cihaz, string? Surum, str
 
 internal sealed record Grup(long Id, string Ad, int Sira);
 
-internal sealed class Cihaz(string id, string anahtar, string makineAdi)
+internal sealed class Cihaz(string id, string anahtar)
 {
     public string Id { get; } = id;
     public string Anahtar { get; } = anahtar;
-    public string MakineAdi { get; } = makineAdi;
     public string? MusteriId { get; set; }
     public string? Surum { get; set; }
     public DateTime? SonGorulme { get; set; }
-    public bool SurekliDestek { get; set; }
-    public string? KaliciParola { get; set; }
 }
 
 internal sealed class Defter
@@ -367,7 +361,6 @@ internal sealed class Durum(Tohum tohum)
     public Dictionary<string, Program.HostHatti> Cevrimici { get; } = new();
     public Dictionary<string, (Program.HostHatti Hat, TaskCompletionSource<bool> Karar)> Kararlar { get; } = new();
     public Dictionary<string, Role> Roleler { get; } = new();
-    public List<(Hesap Hesap, OzetIstegi Ozet, DateTime Zaman)> Ozetler { get; } = new();
 
     public long YeniId() => Interlocked.Increment(ref _sonId);
 
