@@ -33,19 +33,19 @@ internal sealed class KayitliPencere : IPencereHizmeti
     public void AdresAc(string adres) { }
 }
 
+/// <summary>Records service requests and answers each with the given result.</summary>
+internal sealed class KayitliHizmet(bool sonuc) : IHizmetYonetimi
+{
+    public readonly List<HizmetIstegi> Istekler = [];
+    public Task<bool> UygulaAsync(HizmetIstegi istek) { Istekler.Add(istek); return Task.FromResult(sonuc); }
+}
+
 /// <summary>
 /// 003's windows: their XAML is read as plain XML and checked against the view models by
 /// reflection, and the view models' jobs run through the project's fakes; no WPF type is touched.
 /// </summary>
 public class GorunumTestleri
 {
-    /// <summary>Records service requests and answers each with the given result.</summary>
-    private sealed class KayitliHizmet(bool sonuc) : IHizmetYonetimi
-    {
-        public readonly List<HizmetIstegi> Istekler = [];
-        public Task<bool> UygulaAsync(HizmetIstegi istek) { Istekler.Add(istek); return Task.FromResult(sonuc); }
-    }
-
     private static string Gorunumler()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);

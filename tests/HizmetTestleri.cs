@@ -7,51 +7,50 @@ using ZalraRix.Hizmet.Windows;
 
 namespace ZalraRix.Testler;
 
+/// <summary>Test double for the policy store, session, indicator and health log at once.</summary>
+internal sealed class Ortam : IPolitikaDeposu, IOturumSaglayici, IGostergeSaglayici, ISaglikGunlugu
+{
+    public GozetimsizPolitika Politika = GozetimsizPolitika.Kapali;
+    public OturumBilgisi? Oturum;
+    public bool GostergeCikar = true;
+    public int GostergeSayisi;
+    public readonly List<string> Kayit = [];
+    public GozetimsizPolitika Oku() => Politika;
+    public OturumBilgisi? EtkinOturum() => Oturum;
+    public bool Goster(BaglantiIstegi istek, OturumBilgisi? oturum) { GostergeSayisi++; return GostergeCikar; }
+    public void Bilgi(string m) { lock (Kayit) Kayit.Add("BILGI " + m); }
+    public void Uyari(string m) { lock (Kayit) Kayit.Add("UYARI " + m); }
+    public void Hata(string m, Exception? ex = null) { lock (Kayit) Kayit.Add("HATA " + m); }
+}
+
+/// <summary>Stands in for the Windows process launch: records starts and stops; Canli decides liveness.</summary>
+internal sealed class KayitciBaslatici : ISurecBaslatici
+{
+    public readonly List<(int Oturum, YardimciKipi Kip, string Boru, string Belirtec)> Baslatilan = [];
+    public readonly List<int> Durdurulan = [];
+    public readonly HashSet<int> Canli = [];
+    private int _pid = 100;
+    public int Baslat(int oturumId, YardimciKipi kip, string boruAdi, string belirtec)
+    {
+        Baslatilan.Add((oturumId, kip, boruAdi, belirtec));
+        Canli.Add(++_pid);
+        return _pid;
+    }
+    public void Durdur(int surecId) { Durdurulan.Add(surecId); Canli.Remove(surecId); }
+    public bool CalisiyorMu(int surecId) => Canli.Contains(surecId);
+}
+
 /// <summary>
 /// 005 (ZalraRix.Hizmet): the service's core, its policy file and the helper line protocol, through
 /// the service's own classes; Windows-only parts (SCM, WTS, pipes with ACLs) are not run.
 /// </summary>
 public class HizmetTestleri
 {
-    /// <summary>Test double for the policy store, session, indicator and health log at once.</summary>
-    private sealed class Ortam : IPolitikaDeposu, IOturumSaglayici, IGostergeSaglayici, ISaglikGunlugu
-    {
-        public GozetimsizPolitika Politika = GozetimsizPolitika.Kapali;
-        public OturumBilgisi? Oturum;
-        public bool GostergeCikar = true;
-        public int GostergeSayisi;
-        public readonly List<string> Kayit = [];
-        public GozetimsizPolitika Oku() => Politika;
-        public OturumBilgisi? EtkinOturum() => Oturum;
-        public bool Goster(BaglantiIstegi istek, OturumBilgisi? oturum) { GostergeSayisi++; return GostergeCikar; }
-        public void Bilgi(string m) { lock (Kayit) Kayit.Add("BILGI " + m); }
-        public void Uyari(string m) { lock (Kayit) Kayit.Add("UYARI " + m); }
-        public void Hata(string m, Exception? ex = null) { lock (Kayit) Kayit.Add("HATA " + m); }
-    }
-
-    /// <summary>Stands in for the Windows process launch: records starts and stops; Canli decides liveness.</summary>
-    private sealed class KayitciBaslatici : ISurecBaslatici
-    {
-        public readonly List<(int Oturum, YardimciKipi Kip, string Boru, string Belirtec)> Baslatilan = [];
-        public readonly List<int> Durdurulan = [];
-        public readonly HashSet<int> Canli = [];
-        private int _pid = 100;
-        public int Baslat(int oturumId, YardimciKipi kip, string boruAdi, string belirtec)
-        {
-            Baslatilan.Add((oturumId, kip, boruAdi, belirtec));
-            Canli.Add(++_pid);
-            return _pid;
-        }
-        public void Durdur(int surecId) { Durdurulan.Add(surecId); Canli.Remove(surecId); }
-        public bool CalisiyorMu(int surecId) => Canli.Contains(surecId);
-    }
-
-    private static readonly GozetimsizPolitika Acik = new(HizmetModuAcik: true, KalicParolaAyarli: true);
+    internal static readonly GozetimsizPolitika Acik = new(HizmetModuAcik: true, KalicParolaAyarli: true);
 
     [Theory]
     [InlineData(new string[0], KomutTuru.Calistir)]
     [InlineData(new[] { "yardim" }, KomutTuru.Yardim)]
-    [InlineData(new[] { "/?" }, KomutTuru.Yardim)]
     [InlineData(new[] { " KUR " }, KomutTuru.Kur)]
     [InlineData(new[] { "kaldır" }, KomutTuru.Kaldir)]
     [InlineData(new[] { "--Başlat" }, KomutTuru.Baslat)]

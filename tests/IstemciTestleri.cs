@@ -23,12 +23,6 @@ public sealed class IstemciTestleri : IClassFixture<UzakSunucuFiksturu>
 
     public IstemciTestleri(UzakSunucuFiksturu f) => _f = f;
 
-    /// <summary>Service management that always fails, as a refused elevation does.</summary>
-    private sealed class BasarisizHizmet : IHizmetYonetimi
-    {
-        public Task<bool> UygulaAsync(HizmetIstegi istek) => Task.FromResult(false);
-    }
-
     [Theory]
     [InlineData("zalrarix://baglan/123456789", "123456789")]
     [InlineData("ZALRARIX://Baglan/123456789/", "123456789")]
@@ -133,7 +127,7 @@ public sealed class IstemciTestleri : IClassFixture<UzakSunucuFiksturu>
         var sunucu = new SahteSurekliDestekSunucusu { KurHatasi = sunucuReddeder ? "reddedildi" : null };
         var pencere = new KayitliPencere();
         var hizmet = new SurekliDestekHizmeti(ayar, baglanti, pencere, sunucu,
-            new BasarisizHizmet(), (ac, goz) => new HizmetIstegi(ac, null, null, goz));
+            new KayitliHizmet(false), (ac, goz) => new HizmetIstegi(ac, null, null, goz));
 
         Assert.False(await hizmet.AcAsync());
         Assert.False(hizmet.Acik || ayar.AyarlariYukle().GozetimsizErisim || baglanti.Gozetimsiz);

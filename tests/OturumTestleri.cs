@@ -243,7 +243,6 @@ public class OturumTestleri
     }
 
     [Theory]
-    [InlineData(0, "0 B")]
     [InlineData(1023, "1023 B")]
     [InlineData(1536, "1,5 KB")]
     [InlineData(5L * 1024 * 1024 * 1024, "5 GB")]

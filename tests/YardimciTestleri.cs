@@ -27,23 +27,6 @@ public sealed class YardimciTestleri : IClassFixture<UzakSunucuFiksturu>, IDispo
 
     public void Dispose() => _iptal.Cancel();
 
-    /// <summary>Stands in for the service's Windows parts: policy, active session, process launch, health log.</summary>
-    private sealed class HizmetOrtami : IPolitikaDeposu, IOturumSaglayici, ISurecBaslatici, ISaglikGunlugu
-    {
-        public readonly OturumBilgisi Oturum = new(1, OturumDurumu.Etkin, "S-1-5-21-1");
-        /// <summary>What the service launched the helper with (ZALRARIX_BORU, ZALRARIX_BELIRTEC).</summary>
-        public (string Boru, string Belirtec) Baslatilan;
-        public readonly List<string> Kayit = [];
-        public GozetimsizPolitika Oku() => new(HizmetModuAcik: true, KalicParolaAyarli: true);
-        public OturumBilgisi? EtkinOturum() => Oturum;
-        public int Baslat(int oturumId, YardimciKipi kip, string boruAdi, string belirtec) { Baslatilan = (boruAdi, belirtec); return 1; }
-        public void Durdur(int surecId) { }
-        public bool CalisiyorMu(int surecId) => true;
-        public void Bilgi(string m) { lock (Kayit) Kayit.Add(m); }
-        public void Uyari(string m) => Bilgi(m);
-        public void Hata(string m, Exception? ex = null) => Bilgi(m);
-    }
-
     /// <summary>Records the indicators opened and closed instead of showing WPF windows.</summary>
     private sealed class KayitciArayuz : IHostArayuzu
     {
@@ -65,21 +48,22 @@ public sealed class YardimciTestleri : IClassFixture<UzakSunucuFiksturu>, IDispo
     }
 
     /// <summary>The service's side as Program.cs joins it: the session manager launches the helper, the bridge serves its pipe.</summary>
-    private static (HizmetOrtami, YardimciKoprusu, GostergeSaglayici) Hizmet(Func<HizmetHostYapilandirmasi?> yapilandirma, CancellationToken iptal)
+    private static (Ortam, KayitciBaslatici, YardimciKoprusu, GostergeSaglayici) Hizmet(Func<HizmetHostYapilandirmasi?> yapilandirma, CancellationToken iptal)
     {
-        var o = new HizmetOrtami();
-        var yonetici = new OturumYoneticisi(o, o, o, BoruYetkisi.BelirtecUret);
+        var o = new Ortam { Politika = HizmetTestleri.Acik, Oturum = new(1, OturumDurumu.Etkin, "S-1-5-21-1") };
+        var b = new KayitciBaslatici();
+        var yonetici = new OturumYoneticisi(b, o, o, BoruYetkisi.BelirtecUret);
         yonetici.Isle(o.Oturum);
         var kopru = new YardimciKoprusu(yonetici, o, o, yapilandirma!);
         var saglayici = new GostergeSaglayici(o, new GostergeOnayKopru(kopru.GonderVeBekle).Bildir, kopru.BaglantiyiKes);
         kopru.OturumBitti += saglayici.BaglantiBitti;
         _ = kopru.CalistirAsync(iptal);
-        return (o, kopru, saglayici);
+        return (o, b, kopru, saglayici);
     }
 
     /// <summary>The helper started with the pipe name the service launched it with; device stand-ins in its sessions.</summary>
-    private static BoruIstemcisi Yardimci(HizmetOrtami o, string belirtec, IHostArayuzu ui)
-        => new(o.Baslatilan.Boru, belirtec, ui, () => Bekle.HostAyari(new KayitciGirisUygulayici(), parola: null), Gunluk);
+    private static BoruIstemcisi Yardimci(KayitciBaslatici b, string belirtec, IHostArayuzu ui)
+        => new(b.Baslatilan[^1].Boru, belirtec, ui, () => Bekle.HostAyari(new KayitciGirisUygulayici(), parola: null), Gunluk);
 
     private Func<HizmetHostYapilandirmasi?> Yapilandirma(string id, string anahtar)
     {
@@ -90,15 +74,15 @@ public sealed class YardimciTestleri : IClassFixture<UzakSunucuFiksturu>, IDispo
     [Fact]
     public async Task El_sikisma_yanlis_belirteci_reddeder_GOSTERGE_onaylanir_KES_gostergeyi_kapatir()
     {
-        var (o, kopru, saglayici) = Hizmet(Yapilandirma("100000001", "anahtar"), _iptal.Token);
+        var (o, b, kopru, saglayici) = Hizmet(Yapilandirma("100000001", "anahtar"), _iptal.Token);
         var ui = new KayitciArayuz();
 
         // A wrong token: the service cuts the pipe and the helper's loop ends.
-        await Yardimci(o, "yanlis-belirtec", ui).CalistirAsync(_iptal.Token).WaitAsync(_iptal.Token);
+        await Yardimci(b, "yanlis-belirtec", ui).CalistirAsync(_iptal.Token).WaitAsync(_iptal.Token);
         Assert.Contains(o.Kayit, k => k.Contains("geçersiz belirteç"));
         Assert.False(kopru.Hazir);
 
-        _ = Yardimci(o, o.Baslatilan.Belirtec, ui).CalistirAsync(_iptal.Token);
+        _ = Yardimci(b, b.Baslatilan[^1].Belirtec, ui).CalistirAsync(_iptal.Token);
         await Bekle.Kosul(() => kopru.Hazir);
         var istek = new BaglantiIstegi("7", "Ali Usta", "Firma", true);
         Assert.True(saglayici.Goster(istek, o.Oturum));
@@ -115,9 +99,9 @@ public sealed class YardimciTestleri : IClassFixture<UzakSunucuFiksturu>, IDispo
         await api.GirisYapAsync("demo", "teknisyen", "Demo-Teknisyen-1");
         var cihaz = await api.KayitOlAsync(new KayitIstegi("", "YARDIMCI-PC", "parmak-izi-yardimci"));
         var yapilandirma = Yapilandirma(cihaz.Id, cihaz.CihazAnahtari);
-        var (o, kopru, saglayici) = Hizmet(yapilandirma, _iptal.Token);
+        var (o, b, kopru, saglayici) = Hizmet(yapilandirma, _iptal.Token);
         var ui = new KayitciArayuz();
-        _ = Yardimci(o, o.Baslatilan.Belirtec, ui).CalistirAsync(_iptal.Token);
+        _ = Yardimci(b, b.Baslatilan[^1].Belirtec, ui).CalistirAsync(_iptal.Token);
         await Bekle.Kosul(() => kopru.Hazir);
         var biten = new TaskCompletionSource<string>();
         kopru.OturumBitti += id => biten.TrySetResult(id);
