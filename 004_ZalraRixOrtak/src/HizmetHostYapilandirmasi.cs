@@ -1,4 +1,6 @@
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text.Json;
 
 namespace ZalraRix.Ortak;
@@ -19,7 +21,8 @@ public sealed record HizmetHostYapilandirmasi(
         {
             if (!File.Exists(dosya)) return null;
             // The whole JSON, including the device key and password record, is protected as one
-            // LocalMachine blob, so any process on the machine can read it, not just SYSTEM.
+            // LocalMachine blob, which any process on the machine could decrypt: the file's own
+            // access list (see Kaydet) keeps it to SYSTEM and Administrators.
             var s = Dpapi.Coz(File.ReadAllText(dosya), DataProtectionScope.LocalMachine);
             // The JSON property names follow the record's property names, so renaming a property
             // makes existing files load that value as null.
@@ -35,7 +38,18 @@ public sealed record HizmetHostYapilandirmasi(
     public void Kaydet(string dosya)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(dosya));
-        File.WriteAllText(dosya, Dpapi.Koru(
-            JsonSerializer.Serialize(this), DataProtectionScope.LocalMachine));
+        var sifreli = Dpapi.Koru(JsonSerializer.Serialize(this), DataProtectionScope.LocalMachine);
+        // Only SYSTEM and Administrators may read the file, whatever its folder allows; it is made
+        // anew so that it has this access list from its creation on.
+        var guvenlik = new FileSecurity();
+        guvenlik.SetAccessRuleProtection(true, false);
+        foreach (var tur in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+            guvenlik.AddAccessRule(new FileSystemAccessRule(
+                new SecurityIdentifier(tur, null), FileSystemRights.FullControl, AccessControlType.Allow));
+        File.Delete(dosya);
+        using var akis = new FileInfo(dosya).Create(
+            FileMode.CreateNew, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, guvenlik);
+        using var yazici = new StreamWriter(akis);
+        yazici.Write(sifreli);
     }
 }
