@@ -109,13 +109,18 @@ namespace ZalraRix.Motor.Dosya
             var tam = Path.GetFullPath(p);
             if (!KokAltinda(tam)) throw new YolGuvenlikHatasi("Yol izinli klasörlerin dışında.");
             // Walks up to the nearest existing ancestor so links can be checked even for paths not
-            // yet created.
+            // yet created; from there every ancestor up to the root is checked, since a link higher
+            // up leads the deeper path out as well.
             var ust = tam; while (!string.IsNullOrEmpty(ust) && !File.Exists(ust) && !Directory.Exists(ust)) ust = Path.GetDirectoryName(ust);
             if (!string.IsNullOrEmpty(ust))
             {
-                FileSystemInfo bilgi = Directory.Exists(ust) ? new DirectoryInfo(ust) : new FileInfo(ust);
-                var hedef = bilgi.ResolveLinkTarget(true);
-                if (hedef != null && !KokAltinda(Path.GetFullPath(hedef.FullName))) throw new YolGuvenlikHatasi("Bağlantı izinli klasörün dışına çıkıyor.");
+                do
+                {
+                    FileSystemInfo bilgi = Directory.Exists(ust) ? new DirectoryInfo(ust) : new FileInfo(ust);
+                    var hedef = bilgi.ResolveLinkTarget(true);
+                    if (hedef != null && !KokAltinda(Path.GetFullPath(hedef.FullName))) throw new YolGuvenlikHatasi("Bağlantı izinli klasörün dışına çıkıyor.");
+                    ust = Path.GetDirectoryName(ust);
+                } while (!string.IsNullOrEmpty(ust) && KokAltinda(ust));
             }
             return tam;
         }

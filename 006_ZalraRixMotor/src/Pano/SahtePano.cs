@@ -4,9 +4,10 @@ namespace ZalraRix.Motor.Pano;
 public sealed class SahtePano : IPanoErisimi
 {
     private long _sira;
+    private string[]? _dosyalar;
 
     public string? Metin { get; private set; }
-    public string[]? Dosyalar { get; set; }
+    public string[]? Dosyalar { get => _dosyalar; set { _dosyalar = value; Interlocked.Increment(ref _sira); } }
 
     /// <summary>
     /// Read through Interlocked so 64-bit reads are not torn on 32-bit runtimes.

@@ -17,7 +17,7 @@ public sealed class VeriOkuyucu
     {
         // n < 0 guards the length arguments that Bayt passes through unchecked; a failed read
         // leaves the position unchanged.
-        if (n < 0 || _p + n > _d.Length)
+        if (n < 0 || n > Kalan)
             throw new ProtokolHatasi("Çerçeve verisi eksik.");
         var s = _d.AsSpan(_p, n);
         _p += n;

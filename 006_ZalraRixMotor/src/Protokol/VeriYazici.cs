@@ -13,8 +13,9 @@ public sealed class VeriYazici
     public VeriYazici Metin(string v)
     {
         var bayt = Encoding.UTF8.GetBytes(v);
-        // The prefix counts UTF-8 bytes, not characters; the (ushort) cast in U16 silently wraps
-        // lengths above 65535.
+        // The prefix counts UTF-8 bytes, not characters; a longer text would wrap it, so it is
+        // refused.
+        if (bayt.Length > ushort.MaxValue) throw new ProtokolHatasi("Metin 65535 baytı aşıyor.");
         U16(bayt.Length);
         _ms.Write(bayt);
         return this;
