@@ -72,11 +72,11 @@ public partial class DosyaPaneli : UserControl
     {
         if (e.Key != Key.Enter || Model is not { } m) return;
         var t = YolKutusu.Text.Trim();
+        // Handled is set before the await, while the key is still being routed.
+        e.Handled = true;
         // The display text "Bu bilgisayar" stands for the root, which is passed on as an empty
         // path.
         await m.GitAsync(t == "Bu bilgisayar" ? "" : t);
-        // Handled is set only after the await, so other KeyDown handlers still see the Enter.
-        e.Handled = true;
     }
 
     private async void Liste_DoubleClick(object s, MouseButtonEventArgs e)
@@ -90,15 +90,15 @@ public partial class DosyaPaneli : UserControl
         if (Model is not { } m) return;
         if (e.Key == Key.Enter && Liste.SelectedItem is DosyaOgesi o)
         {
-            await m.AcAsync(o); e.Handled = true;
+            e.Handled = true; await m.AcAsync(o);
         }
         else if (e.Key == Key.Back)
         {
-            await m.YukariAsync(); e.Handled = true;
+            e.Handled = true; await m.YukariAsync();
         }
         else if (e.Key == Key.F5)
         {
-            await m.YenileAsync(); e.Handled = true;
+            e.Handled = true; await m.YenileAsync();
         }
     }
 
