@@ -90,6 +90,16 @@ public sealed class YardimciTestleri : IClassFixture<UzakSunucuFiksturu>, IDispo
 
         kopru.BaglantiyiKes(istek, "test");
         await Bekle.Kosul(() => ui.Kapanan == 1);
+
+        // A session's indicator replaced by a new GOSTERGE with the same id: the session closing
+        // its own leaves the new record tracked.
+        var gostergeler = new GostergeKoprusu(ui, () => Bekle.HostAyari(new KayitciGirisUygulayici()), _ => { });
+        gostergeler.GostergeIstegi("8 Ali Usta");
+        var (ayar, arayuz) = gostergeler.Devral("8");
+        var eski = arayuz!.GostergeAc("Ali Usta", ayar, () => Task.CompletedTask);
+        gostergeler.GostergeIstegi("8 Veli Usta");
+        eski.Kapat();
+        Assert.Equal(1, gostergeler.KayitSayisi);
     }
 
     [Fact]

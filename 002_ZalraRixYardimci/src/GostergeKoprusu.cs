@@ -103,7 +103,7 @@ public sealed class GostergeKoprusu
         {
             if (!_kayitlar.TryGetValue(id, out var mevcut)
                 || !ReferenceEquals(mevcut, kayit)
-                || kayit.OturumKesici != null)
+                || kayit.Devralindi || kayit.OturumKesici != null)
                 return;
             _kayitlar.Remove(id);
         }
@@ -119,16 +119,19 @@ public sealed class GostergeKoprusu
     public (HostAyarlari, IHostArayuzu?) Devral(string id)
     {
         Kayit? kayit;
-        lock (kilit_) _kayitlar.TryGetValue(id, out kayit);
+        // Marked under the lock, so a timer firing just now leaves the record to the session.
+        lock (kilit_) if (_kayitlar.TryGetValue(id, out kayit)) kayit.Devralindi = true;
         // No record for this id means the session gets default settings and the host UI, and opens
         // its own indicator.
         if (kayit == null) return (ayarUret_(), ui_);
         // The record stays in the map, but without its timer it no longer closes by itself.
         kayit.Sure?.Dispose();
-        // This removal goes by id, not by record instance.
+        // Only this record is removed: a newer one under the same id stays.
         return (kayit.Ayar, new DevralanArayuz(ui_, kayit, () =>
         {
-            lock (kilit_) _kayitlar.Remove(id);
+            lock (kilit_)
+                if (_kayitlar.TryGetValue(id, out var mevcut) && ReferenceEquals(mevcut, kayit))
+                    _kayitlar.Remove(id);
         }));
     }
 
@@ -168,6 +171,7 @@ public sealed class GostergeKoprusu
         public HostAyarlari Ayar;
         public Func<Task>? OturumKesici;
         public Timer? Sure;
+        public bool Devralindi;
     }
 
     // Devralınmış göstergeyi oturuma sunan ince sarmalayıcı; izin ve
