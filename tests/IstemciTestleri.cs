@@ -94,6 +94,18 @@ public sealed class IstemciTestleri : IClassFixture<UzakSunucuFiksturu>
     }
 
     [Fact]
+    public async Task Cikis_ve_baska_hesapla_giris_onceki_hesabin_gruplarini_kullanmaz()
+    {
+        using var sunucu = new GercekSunucuIstemcisi(() => new SunucuIstemcisi(_f.Ayar), Gunluk, TimeSpan.Zero);
+        var cihaz = new CihazKaydi { Id = "555000111", Ad = "Kasa", Tur = GrupTuru.Firma, Grup = "Ortak Firma" };
+        Assert.True((await sunucu.GirisYapAsync("demo", "teknisyen", "Demo-Teknisyen-1")).Basarili);
+        await sunucu.CihazEkleAsync(cihaz, null);
+        await sunucu.CikisYapAsync();
+        Assert.True((await sunucu.GirisYapAsync("demo", "", "Demo-Yonetici-1")).Basarili);
+        Assert.Equal("Ortak Firma", (await sunucu.CihazEkleAsync(cihaz, null)).Grup);
+    }
+
+    [Fact]
     public async Task SurekliDestek_acilir_ve_kapanir()
     {
         var ayar = new BellekAyarDeposu();

@@ -21,7 +21,7 @@ public sealed class GercekSunucuIstemcisi : ISunucuIstemcisi, IDisposable
     private SunucuIstemcisi _api;
 
     /// <summary>Adres kaydı kimliğini (cihaz numarası) sunucudaki kayıt idsine eşler.</summary>
-    private readonly Dictionary<string, long> _kayitIdleri = new();
+    private Dictionary<string, long> _kayitIdleri = new();
 
     /// <summary>Öbek idlerini öbek adlarına eşler.</summary>
     private Dictionary<long, string> _gruplar = new();
@@ -85,6 +85,8 @@ public sealed class GercekSunucuIstemcisi : ISunucuIstemcisi, IDisposable
             Oturum = new OturumBilgisi(ana, alt, string.IsNullOrWhiteSpace(s.AdSoyad)
                 ? ana + (alt.Length > 0 ? "/" + alt : "")
                 : s.AdSoyad);
+            // The previous account's groups, record ids, limit and states don't carry over.
+            _kayitIdleri = new(); _gruplar = new(); _durumlar = new(); _limit = new(0, 0);
             _gunluk.Bilgi("Giriş başarılı: " + ana + "/" + alt);
             return new GirisSonucu(true, null, Oturum);
         }
@@ -159,18 +161,20 @@ public sealed class GercekSunucuIstemcisi : ISunucuIstemcisi, IDisposable
     {
         AdresDefteri d = await Cevir(() => _api.AdresDefteriGetirAsync(iptal));
         _limit = d.Limit;
-        // The id map is rebuilt from scratch, so devices removed on the server are dropped here.
-        _kayitIdleri.Clear();
+        // The id map is rebuilt from scratch, so devices removed on the server are dropped here; it
+        // is built apart and then swapped in, as the poller runs this on a pool thread.
+        Dictionary<string, long> kayitIdleri = new();
         _gruplar = d.Gruplar.ToDictionary(g => g.Id, g => g.Ad);
         List<CihazKaydi> liste = new();
         foreach (AdresGrubu g in d.Gruplar)
         {
             foreach (AdresKaydi k in g.Kayitlar)
             {
-                _kayitIdleri[k.CihazId] = k.Id;
+                kayitIdleri[k.CihazId] = k.Id;
                 liste.Add(Cevir(k, g.Ad));
             }
         }
+        _kayitIdleri = kayitIdleri;
         // ToDictionary throws on a duplicate device id, so a device appearing in two groups makes
         // the whole fetch fail.
         _durumlar = liste.ToDictionary(c => c.Id, c => c.Cevrimici);
