@@ -93,10 +93,11 @@ public sealed class BoruSunucu
         // configuration.
         await yaz.WriteLineAsync("TAMAM");
 
-        // Writers using the send channel take this semaphore one at a time.
+        // Writers using the send channel, and the loop's replies, take this semaphore one at a time.
         var kilit = new SemaphoreSlim(1, 1);
+        Func<string, Task> gonder = async satir => { await kilit.WaitAsync(iptal); try { await yaz.WriteLineAsync(satir); } finally { kilit.Release(); } };
         if (baglandi is not null)
-            await baglandi(async satir => { await kilit.WaitAsync(iptal); try { await yaz.WriteLineAsync(satir); } finally { kilit.Release(); } });
+            await baglandi(gonder);
 
         while (!iptal.IsCancellationRequested && boru.IsConnected)
         {
@@ -106,7 +107,7 @@ public sealed class BoruSunucu
             // Null means the client closed. The loop ends and the pipe is disposed.
             if (satir is null) break; // EOF (istemci kapandı)
             var cevap = isle(satir);
-            if (cevap is not null) await yaz.WriteLineAsync(cevap);
+            if (cevap is not null) await gonder(cevap);
         }
     }
 }

@@ -82,7 +82,8 @@ public sealed class YardimciKoprusu
         // Onay kaydını GÖNDERMEDEN ÖNCE kur: hızlı bir yardımcı gönderim tamamlanmadan
         // cevap verebilir (aksi takdirde cevap sessizce düşer).
         var kaynak = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // One waiter per id. A later call with the same id replaces this entry.
+        // One waiter per id. A later call with the same id replaces this entry, and only this
+        // call's own entry is removed at the end.
         _onaylar[oturum] = kaynak;
         try
         {
@@ -95,7 +96,7 @@ public sealed class YardimciKoprusu
             _gunluk.Hata("Yardımcıya gösterge isteği iletilemedi", ex);
             return null;
         }
-        finally { _onaylar.TryRemove(oturum, out _); }
+        finally { _onaylar.TryRemove(new KeyValuePair<string, TaskCompletionSource<string>>(oturum, kaynak)); }
     }
 
     /// <summary>Gösterge onaylanmadığında host bağlantı kararına göre bunu çağırır.</summary>
@@ -148,14 +149,17 @@ public sealed class YardimciKoprusu
                     // before a new one starts. A null name or missing token leaves no server
                     // running.
                     kok?.Cancel();
+                    kok?.Dispose();
+                    kok = null;
                     _gonder = null;
                     mevcut = ad;
                     if (ad is not null && _oturumYoneticisi.AktifBelirtec is { } belirtec)
                     {
                         kok = CancellationTokenSource.CreateLinkedTokenSource(iptal);
+                        var jeton = kok.Token;
                         // The user SID is read once here, and it fixes this server's ACL until the
                         // pipe name changes.
-                        _ = Task.Run(() => SunucuDongusu(ad, belirtec, _oturumSaglayici.EtkinOturum()?.KullaniciSid, kok.Token));
+                        _ = Task.Run(() => SunucuDongusu(ad, belirtec, _oturumSaglayici.EtkinOturum()?.KullaniciSid, jeton));
                     }
                 }
             }
