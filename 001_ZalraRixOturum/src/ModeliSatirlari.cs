@@ -27,7 +27,7 @@ public abstract class ModelTabani : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(ad));
 }
 
-/// <summary>Geri sayım ve yanıtın tek doğruluk noktası (§7.1).</summary>
+/// <summary>Geri sayım ve yanıtın tek doğruluk noktası.</summary>
 public sealed class BaglantiIzniModeli : ModelTabani
 {
     private int _kalan;
@@ -97,7 +97,7 @@ public sealed class BaglantiIzniModeli : ModelTabani
     }
 }
 
-/// <summary>Bağlantı göstergesi (§6.4): süre gerçek başlangıç zamanına göre hesaplanır.</summary>
+/// <summary>Bağlantı göstergesi: süre gerçek başlangıç zamanına göre hesaplanır.</summary>
 public sealed class BaglantiGostergesiModeli : ModelTabani
 {
     private readonly DateTime _baslangic;
@@ -120,7 +120,7 @@ public sealed class BaglantiGostergesiModeli : ModelTabani
     public string SureMetni => Bicim.OturumSuresi(Sure);
     public bool DosyaIzni { get => _dosya; set => Ayarla(ref _dosya, value); }
     public bool PanoIzni { get => _pano; set => Ayarla(ref _pano, value); }
-    /// <summary>“Bağlantıyı kes” yalnız aktif bağlantıda etki eder (§17.7); kesilince tekrarsız.</summary>
+    /// <summary>“Bağlantıyı kes” yalnız aktif bağlantıda etki eder; kesilince tekrarsız.</summary>
     public bool BaglantiAktif { get => _aktif; private set => Ayarla(ref _aktif, value); }
 
     public event EventHandler KesIstendi;

@@ -10,7 +10,7 @@ namespace ZalraRix.Oturum;
 public readonly record struct Yerlesim(double Olcek, double Sol, double Ust, double Genislik, double Yukseklik);
 
 /// <summary>
-/// Ölçekleme ve giriş eşlemesinin tek doğruluk kaynağı (§8.1.1–§8.1.3).
+/// Ölçekleme ve giriş eşlemesinin tek doğruluk kaynağı.
 /// </summary>
 public static class OlcekMatematigi
 {
@@ -53,7 +53,7 @@ public static class OlcekMatematigi
 }
 
 /// <summary>
-/// WPF Key → Windows sanal tuşu ve değiştirici bayrakları (§8.2.1); yerel Windows kısayollarını ayırt eder.
+/// WPF Key → Windows sanal tuşu ve değiştirici bayrakları; yerel Windows kısayollarını ayırt eder.
 /// </summary>
 public static class TusCevirici
 {
@@ -102,6 +102,6 @@ public static class TusCevirici
 }
 
 /// <summary>
-/// Bırakma olayı (§8.4): kaynak taraf ve bırakılan yollar.
+/// Bırakma olayı: kaynak taraf ve bırakılan yollar.
 /// </summary>
 public sealed record BirakmaOlayi(Taraf? Kaynak, IReadOnlyList<string> Yollar);

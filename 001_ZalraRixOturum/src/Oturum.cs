@@ -51,7 +51,7 @@ public sealed class OturumKoduGirisModeli : ModelTabani
 }
 
 /// <summary>
-/// Meşgul göstergesi (§13): gerçek baytlardan üstel yumuşatılmış bir aktarım hızı hesaplanır;
+/// Meşgul göstergesi: gerçek baytlardan üstel yumuşatılmış bir aktarım hızı hesaplanır;
 /// kalan süre `(toplam - aktarılan) / hız` olarak türetilir. Hız henüz ölçülemediyse süre bilgisi verilmez.
 /// </summary>
 public sealed class IlerlemeHesaplayici
