@@ -31,10 +31,10 @@ public sealed class EkranYuzeyi : FrameworkElement
     /// <summary>
     /// At 150% scaling DpiScaleX is 1.5, so one device pixel is about 0.667 DIP.
     /// </summary>
-    private double DipBasinaPiksel => 1.0 / VisualTreeHelper.GetDpi(this).DpiScaleX;
+    private double PikselBasinaDip => 1.0 / VisualTreeHelper.GetDpi(this).DpiScaleX;
 
     public Yerlesim Yerlesim => OlcekMatematigi.Hesapla(
-        EkranGenislik, EkranYukseklik, ActualWidth, ActualHeight, _mod, DipBasinaPiksel);
+        EkranGenislik, EkranYukseklik, ActualWidth, ActualHeight, _mod, PikselBasinaDip);
 
     /// Creates a new, black bitmap of the given size; the old image is
     /// dropped. w<=0||h<=0 clears the surface without a new buffer.
@@ -75,8 +75,8 @@ public sealed class EkranYuzeyi : FrameworkElement
         // Native mode asks for the remote size in DIPs: 1920 px at 150% gives 1280 DIP, so it
         // shows 1:1 on screen.
         if (_mod == OlcekModu.Yuzde100)
-            return new Size(EkranGenislik * DipBasinaPiksel,
-                EkranYukseklik * DipBasinaPiksel);
+            return new Size(EkranGenislik * PikselBasinaDip,
+                EkranYukseklik * PikselBasinaDip);
         // With unbounded space, such as inside a ScrollViewer, the remote pixel size is used so
         // the measure stays finite.
         return new Size(

@@ -56,14 +56,14 @@ internal sealed class KlavyeKancasi : IDisposable
             bool down = wParam is WM_KEYDOWN or WM_SYSKEYDOWN;
             // Alt counts as held if the event carries the Alt flag or the async key state has its
             // high bit set.
-            bool atlKolu = (s.flags & LLKHF_ALTDOWN) != 0
+            bool altBasili = (s.flags & LLKHF_ALTDOWN) != 0
                 || (GetAsyncKeyState(VK_MENU) & 0x8000) != 0;
             // Ctrl has no flag in the hook data, so only the async key state is read.
             bool ctrlGercek = (GetAsyncKeyState(VK_CONTROL) & 0x8000) != 0;
-            if (TusCevirici.YerelKisayolMu(s.vkCode, atlKolu, ctrlGercek,
+            if (TusCevirici.YerelKisayolMu(s.vkCode, altBasili, ctrlGercek,
                     _altTabUzaga(), out _))
             {
-                var mod = (atlKolu ? Modifiye.Alt : 0)
+                var mod = (altBasili ? Modifiye.Alt : 0)
                     | (ctrlGercek ? Modifiye.Ctrl : 0);
                 // Bit 0 of the flags marks an extended key.
                 _gonder(new TusOlayi(s.vkCode, (s.flags & 1) != 0, down, mod));

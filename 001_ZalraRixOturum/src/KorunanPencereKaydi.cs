@@ -18,7 +18,7 @@ public static class KorunanPencereKaydi
     public static void Kaydet(Window w)
     {
         nint tutamac = 0;
-        void Kaz()
+        void TutamaciEkle()
         {
             // The handle is kept in a captured variable so that Closed removes the same value that
             // was added.
@@ -27,8 +27,8 @@ public static class KorunanPencereKaydi
         }
         // Before SourceInitialized the handle is 0, so registration waits for that event in that
         // case.
-        if (new WindowInteropHelper(w).Handle != 0) Kaz();
-        else w.SourceInitialized += (_, _) => Kaz();
+        if (new WindowInteropHelper(w).Handle != 0) TutamaciEkle();
+        else w.SourceInitialized += (_, _) => TutamaciEkle();
 
         // If the handle was never created this removes 0, which was never added, so nothing
         // changes.

@@ -15,13 +15,13 @@ public readonly record struct Yerlesim(double Olcek, double Sol, double Ust, dou
 public static class OlcekMatematigi
 {
     /// <summary>Ekran görüntüsünün alan içinde ortalanmış kutusunu hesaplar; Yuzde100 modunda verilen piksel oranı kullanılır.</summary>
-    public static Yerlesim Hesapla(int ekranW, int ekranH, double alanW, double alanH, OlcekModu mod, double dipBasinaPiksel = 1.0)
+    public static Yerlesim Hesapla(int ekranW, int ekranH, double alanW, double alanH, OlcekModu mod, double pikselBasinaDip = 1.0)
     {
         // Any non-positive size gives an all-zero layout, and Normalize then rejects every point.
         if (ekranW <= 0 || ekranH <= 0 || alanW <= 0 || alanH <= 0) return default;
         // Fit mode takes the smaller ratio so the whole screen fits. For example, 1920×1080 into
         // 960×600 gives 0.5, a 960×540 box, top 30.
-        double olcek = mod == OlcekModu.Yuzde100 ? dipBasinaPiksel : Math.Min(alanW / ekranW, alanH / ekranH);
+        double olcek = mod == OlcekModu.Yuzde100 ? pikselBasinaDip : Math.Min(alanW / ekranW, alanH / ekranH);
         double w = ekranW * olcek, h = ekranH * olcek;
         // When the image is larger than the area (possible in Yuzde100), the offset is held at 0,
         // pinning it to the top-left.
