@@ -76,7 +76,7 @@ public partial class DosyaPaneli : UserControl
         e.Handled = true;
         // The display text "Bu bilgisayar" stands for the root, which is passed on as an empty
         // path.
-        await m.GitAsync(t == "Bu bilgisayar" ? "" : t);
+        await m.GitAsync(t == Metinler.KokListesi ? "" : t);
     }
 
     private async void Liste_DoubleClick(object s, MouseButtonEventArgs e)

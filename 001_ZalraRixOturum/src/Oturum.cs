@@ -47,7 +47,7 @@ public sealed class OturumKoduGirisModeli : ModelTabani
     public bool Gecerli => Kod.Length >= AsgariHane;
     public string Baslik => "Müşterinin ekranındaki oturum kodunu girin";
     public string Aciklama => "Müşteri bilgisayarında bağlantı izni penceresinde gösterilen rakamlar. Kod 2 dakika geçerlidir.";
-    public string DenemeMetni => $"Deneme {Deneme} / {5}";
+    public string DenemeMetni => $"Deneme {Deneme} / 5";
 }
 
 /// <summary>
@@ -78,7 +78,7 @@ public sealed class IlerlemeHesaplayici
     /// <summary>
     /// Stays null until the rate is above 1 B/s. For example, 1000 bytes left at 250 B/s gives 4 s.
     /// </summary>
-    public TimeSpan? Kalan => BaytHizi > 1 ? TimeSpan.FromSeconds((ToplamBayt - AktarilanBayt) / BaytHizi) : (TimeSpan?)null;
+    public TimeSpan? Kalan => BaytHizi > 1 ? TimeSpan.FromSeconds((ToplamBayt - AktarilanBayt) / BaytHizi) : null;
 
     public void Ekle(long aktarilan, TimeSpan zaman)
     {

@@ -18,9 +18,9 @@ public partial class UzakOturumPenceresi
     /// Filled on entering full screen and restored on leaving. They hold only the values from the
     /// most recent entry.
     /// </summary>
-    private System.Windows.WindowState _oncekiDurum;
-    private System.Windows.WindowStyle _oncekiStil;
-    private System.Windows.ResizeMode _oncekiBoyut;
+    private WindowState _oncekiDurum;
+    private WindowStyle _oncekiStil;
+    private ResizeMode _oncekiBoyut;
 
     public event EventHandler SohbetIstendi;
     public event EventHandler PanoEsitleIstendi;
@@ -92,10 +92,10 @@ public partial class UzakOturumPenceresi
             _oncekiBoyut = ResizeMode;
             // The window drops to Normal before the border is removed and is maximized again, so
             // the maximize is applied to the borderless window.
-            WindowState = System.Windows.WindowState.Normal;
+            WindowState = WindowState.Normal;
             WindowStyle = WindowStyle.None;
             ResizeMode = ResizeMode.NoResize;
-            WindowState = System.Windows.WindowState.Maximized;
+            WindowState = WindowState.Maximized;
             DurumSatiri.Visibility = Visibility.Collapsed;
             Ekran.TamEkranMi = true;
         }
