@@ -7,11 +7,6 @@ namespace ZalraRix.Yardimci;
 // kipini seçer. Başka her değer geçersiz sayılır.
 public sealed record YardimciArgumanlari(bool Gecerli, bool SistemKipi)
 {
-    private readonly bool gecerli_ = Gecerli;
-    private readonly bool sistemKipi_ = SistemKipi;
-    public bool Gecerli { get => gecerli_; init => gecerli_ = value; }
-    public bool SistemKipi { get => sistemKipi_; init => sistemKipi_ = value; }
-
     public static YardimciArgumanlari Ayristir(string[] args)
     {
         // The flag must appear as an exact, case-sensitive argument.
