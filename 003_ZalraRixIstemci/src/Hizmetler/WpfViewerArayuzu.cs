@@ -11,9 +11,6 @@ namespace ZalraRix.Istemci.Hizmetler;
 /// </summary>
 public sealed class WpfViewerArayuzu : IViewerArayuzu
 {
-    // Tüm WPF pencere kurulumu UI thread'inde olmalı.
-    private static Dispatcher_ Ui => new();
-
     /// <summary>
     /// Dialogs must be created on the UI thread, so each request is marshalled through the
     /// dispatcher; null means the user cancelled.
@@ -43,7 +40,7 @@ public sealed class WpfViewerArayuzu : IViewerArayuzu
     /// thread.
     /// </summary>
     public IViewerPenceresi Ac(ViewerOturumu v, ViewerBilgisi b, bool yalnizDosya) =>
-        Ui.Invoke<IViewerPenceresi>(() =>
+        Application.Current.Dispatcher.Invoke<IViewerPenceresi>(() =>
         {
             // The file transferer is created in both modes; file-only mode skips screen, input and
             // chat.
@@ -78,11 +75,6 @@ public sealed class WpfViewerArayuzu : IViewerArayuzu
             pen.Show();
             return new Pencere(pen);
         });
-
-    private sealed class Dispatcher_
-    {
-        public T Invoke<T>(Func<T> f) => Application.Current.Dispatcher.Invoke(f);
-    }
 
     private sealed class Pencere : IViewerPenceresi
     {
