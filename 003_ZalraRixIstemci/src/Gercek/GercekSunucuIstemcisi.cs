@@ -220,8 +220,8 @@ public sealed class GercekSunucuIstemcisi : ISunucuIstemcisi, IDisposable
         // Loads groups first so GrupIdBul can match existing groups instead of creating
         // duplicates.
         if (_gruplar.Count == 0) await CihazlariGetirAsync(iptal);
-        long? g = await GrupIdBul(c, iptal), mac = g;
-        AdresKaydi d = await Cevir(() => _api.AdresKaydiEkleAsync(Girdi(c, mac, kaliciParola), iptal));
+        long? g = await GrupIdBul(c, iptal);
+        AdresKaydi d = await Cevir(() => _api.AdresKaydiEkleAsync(Girdi(c, g, kaliciParola), iptal));
         _kayitIdleri[d.CihazId] = d.Id;
         // A record with no group looks up -1, which is never a cached id, and therefore gets an
         // empty group name.
@@ -236,8 +236,8 @@ public sealed class GercekSunucuIstemcisi : ISunucuIstemcisi, IDisposable
             await CihazlariGetirAsync(iptal);
             if (!_kayitIdleri.TryGetValue(c.Id, out kid)) throw new InvalidOperationException("Kayıt bulunamadı.");
         }
-        long? g = await GrupIdBul(c, iptal), mac = g;
-        AdresKaydi d = await Cevir(() => _api.AdresKaydiGuncelleAsync(kid, Girdi(c, mac, yeni), iptal));
+        long? g = await GrupIdBul(c, iptal);
+        AdresKaydi d = await Cevir(() => _api.AdresKaydiGuncelleAsync(kid, Girdi(c, g, yeni), iptal));
         return Cevir(d, _gruplar.GetValueOrDefault(d.GrupId ?? -1, ""));
     }
 
