@@ -81,7 +81,7 @@ public sealed class SahteBaglantiYoneticisi : IBaglantiYoneticisi
         SonParola = parola;
         // The length and self-connection checks apply to this cleaned value, not to the raw input.
         var temiz = IdBicimi.Rakamlar(id);
-        if (temiz.Length != 9)
+        if (temiz.Length != IdBicimi.Hane)
         {
             return new BaglantiSonucu(false, "ID 9 haneli olmalıdır.");
         }
