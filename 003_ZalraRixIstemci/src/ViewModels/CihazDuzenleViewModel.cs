@@ -4,7 +4,7 @@ using ZalraRix.Istemci.Yardimcilar;
 
 namespace ZalraRix.Istemci.ViewModels;
 
-/// <summary>Cihaz ekleme ve düzenleme penceresinin durumu (ARAYUZ §6.3). Gerçek ekleme / güncelleme modunın ortak modeli.</summary>
+/// <summary>Cihaz ekleme ve düzenleme penceresinin durumu. Gerçek ekleme / güncelleme modunın ortak modeli.</summary>
 public sealed class CihazDuzenleViewModel : ViewModelTabani
 {
     /// <summary>Kalıcı erişim parolasının en kısa uzunluğu.</summary>

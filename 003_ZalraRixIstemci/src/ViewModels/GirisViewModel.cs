@@ -5,7 +5,7 @@ using ZalraRix.Istemci.Yardimcilar;
 
 namespace ZalraRix.Istemci.ViewModels;
 
-/// <summary>Oturum penceresinin durumu (ARAYUZ §6.1).</summary>
+/// <summary>Oturum penceresinin durumu.</summary>
 public sealed class GirisViewModel : ViewModelTabani
 {
     public const string HesapTalepAdresi = "https://uzak-portal.example/uzak/hesap-talep";

@@ -3,7 +3,7 @@ using ZalraRix.Istemci.Yardimcilar;
 
 namespace ZalraRix.Istemci.ViewModels;
 
-/// <summary>Müşteri listesindeki gruplanmış etiket gösterimindeki satırlar (ARAYUZ §6.2 Etiketli Liste).</summary>
+/// <summary>Müşteri listesindeki gruplanmış etiket gösterimindeki satırlar.</summary>
 public abstract class SatirViewModel
 {
 }
