@@ -260,7 +260,7 @@ public sealed class MusteriListesiViewModel : ViewModelTabani
         // The digits pulled from the search text. The ID match below applies only when the text is
         // digits plus spaces, e.g. "123 456" gives "123456", which is then looked up in the raw ID
         // by ordinal substring.
-        var ciftRakam = IdBicimi.Rakamlar(ara);
+        var rakamlar = IdBicimi.Rakamlar(ara);
         // Turkish culture comparison, so case-insensitive matching follows Turkish dotted and
         // dotless i rules; null or empty fields never match.
         bool metinde(string? m) => !string.IsNullOrEmpty(m) && kiyas.IndexOf(m, ara, CompareOptions.IgnoreCase) >= 0;
@@ -273,7 +273,7 @@ public sealed class MusteriListesiViewModel : ViewModelTabani
             return true;
 
         // Yalnız rakamlardan (ve boşluklardan) oluşan arama cihaz ID'sinde de aranır.
-        return ciftRakam.Length > 0 && ciftRakam.Length == ara.Replace(" ", "").Length && c.Id.Contains(ciftRakam, StringComparison.Ordinal);
+        return rakamlar.Length > 0 && rakamlar.Length == ara.Replace(" ", "").Length && c.Id.Contains(rakamlar, StringComparison.Ordinal);
     }
 
     /// <summary>Grup başlığının gösterilen metni — bilinen üç grup çevrilerek, diğerleri kendi haliyle.</summary>
