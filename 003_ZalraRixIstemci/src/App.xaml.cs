@@ -235,7 +235,7 @@ public partial class App : Application
         var pencere = MainWindow;
         if (pencere != null)
         {
-            if ((pencere.WindowState == WindowState.Minimized)) pencere.WindowState = WindowState.Normal;
+            if (pencere.WindowState == WindowState.Minimized) pencere.WindowState = WindowState.Normal;
             pencere.Activate();
         }
         if (komut.StartsWith("baglan ", StringComparison.Ordinal))

@@ -95,7 +95,7 @@ public sealed class GercekSunucuIstemcisi : ISunucuIstemcisi, IDisposable
             _gunluk.Uyari($"Giriş başarısız: {ana}/{alt} ({e.Durum})");
             return new GirisSonucu(false, SunucuHatalari.Metin(e), null);
         }
-        catch (System.Net.Http.HttpRequestException e)
+        catch (HttpRequestException e)
         {
             _gunluk.Uyari("Sunucuya ulaşılamadı: " + e.Message);
             return new GirisSonucu(false,

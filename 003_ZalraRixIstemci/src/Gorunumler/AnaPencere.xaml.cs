@@ -70,7 +70,7 @@ public partial class AnaPencere : Window
         // Sağ tıklanan satırı seç
         DependencyObject? kaynak = e.OriginalSource as DependencyObject;
         while (kaynak is not null && kaynak is not ListBoxItem)
-            kaynak = System.Windows.Media.VisualTreeHelper.GetParent(kaynak);
+            kaynak = VisualTreeHelper.GetParent(kaynak);
         if (kaynak is ListBoxItem item) item.IsSelected = true;
     }
 

@@ -37,7 +37,7 @@ public sealed class YardimHizmetleri : IYardimHizmetleri
             new HttpClient { Timeout = TimeSpan.FromMinutes(10) }, hazir, CihazKayitci.Surum, taban, _gunluk);
     }
 
-    public async System.Threading.Tasks.Task GuncelleAsync()
+    public async Task GuncelleAsync()
     {
         var guncelleyici = Uret();
         var kontrol = await guncelleyici.KontrolAsync();

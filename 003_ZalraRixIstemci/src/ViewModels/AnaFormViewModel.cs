@@ -42,7 +42,7 @@ public sealed class AnaFormViewModel : ViewModelTabani
         {
             // Bekleme olayı arka plan iş parçacığından gelebilir; ViewModel durumu UI iş parçacığında
             // değiştirilir.
-            var arayuz = System.Windows.Application.Current?.Dispatcher;
+            var arayuz = Application.Current?.Dispatcher;
             // With no application or already on the UI thread, update synchronously; otherwise
             // marshal so property notifications fire on the UI thread.
             if (arayuz is null || arayuz.CheckAccess()) { BeklemeyiGuncelle(); return; }
@@ -57,7 +57,7 @@ public sealed class AnaFormViewModel : ViewModelTabani
         BakimBaglanKomutu = new ZamanUyumsuzKomut(() => ModlaBaglanAsync(BaglantiModu.Bakim), Hata);
         IzleBaglanKomutu = new ZamanUyumsuzKomut(() => ModlaBaglanAsync(BaglantiModu.SunumIzle), Hata);
         YapBaglanKomutu = new ZamanUyumsuzKomut(() => ModlaBaglanAsync(BaglantiModu.SunumYap), Hata);
-        KayitliGirisKomutu = new Komut(() => (System.Windows.Application.Current as App)?.ListeAc());
+        KayitliGirisKomutu = new Komut(() => (Application.Current as App)?.ListeAc());
     }
 
     public ZamanUyumsuzKomut SurekliVerKomutu { get; }

@@ -16,7 +16,7 @@ public sealed class MusteriListesiViewModel : ViewModelTabani
     private readonly IAyarDeposu _ayarlar;
     private readonly IPencereHizmeti _pencere;
     // Yardım menüsünün hizmetleri — verilmemiş olabilir.
-    private readonly Hizmetler.IYardimHizmetleri? _yardim;
+    private readonly IYardimHizmetleri? _yardim;
     /// <summary>
     /// Captured at construction, so the view model must be created on the UI thread for events to
     /// be marshalled. Off that thread the cast yields null and handlers run inline on whatever
@@ -256,14 +256,13 @@ public sealed class MusteriListesiViewModel : ViewModelTabani
         // An empty or whitespace-only search matches every device.
         if (string.IsNullOrWhiteSpace(ara)) return true;
         ara = ara.Trim();
-        var kiyas = Karsilastirma;
         // The digits pulled from the search text. The ID match below applies only when the text is
         // digits plus spaces, e.g. "123 456" gives "123456", which is then looked up in the raw ID
         // by ordinal substring.
         var rakamlar = IdBicimi.Rakamlar(ara);
         // Turkish culture comparison, so case-insensitive matching follows Turkish dotted and
         // dotless i rules; null or empty fields never match.
-        bool metinde(string? m) => !string.IsNullOrEmpty(m) && kiyas.IndexOf(m, ara, CompareOptions.IgnoreCase) >= 0;
+        bool metinde(string? m) => !string.IsNullOrEmpty(m) && Karsilastirma.IndexOf(m, ara, CompareOptions.IgnoreCase) >= 0;
 
         if (metinde(c.Ad) || metinde(c.Yetkili) || metinde(c.Telefon) || metinde(c.Not))
             return true;
