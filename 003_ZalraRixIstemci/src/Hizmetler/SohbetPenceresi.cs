@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using ZalraRix.Motor.Oturum;
 
@@ -11,12 +12,12 @@ public sealed class SohbetPenceresi : Window
     public SohbetPenceresi(ViewerOturumu v, string ad)
     {
         Title = "Sohbet · " + ad; Width = 360; Height = 420;
-        var liste = new System.Windows.Controls.ListBox { Margin = new Thickness(6) };
-        var kutu = new System.Windows.Controls.TextBox { Margin = new Thickness(6, 0, 6, 6), MaxLength = 2000 };
-        var grid = new System.Windows.Controls.Grid();
-        grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition());
-        grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
-        System.Windows.Controls.Grid.SetRow(kutu, 1);
+        var liste = new ListBox { Margin = new Thickness(6) };
+        var kutu = new TextBox { Margin = new Thickness(6, 0, 6, 6), MaxLength = 2000 };
+        var grid = new Grid();
+        grid.RowDefinitions.Add(new RowDefinition());
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Grid.SetRow(kutu, 1);
         grid.Children.Add(liste); grid.Children.Add(kutu);
         Content = grid;
 
