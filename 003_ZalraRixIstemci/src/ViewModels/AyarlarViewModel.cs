@@ -1,3 +1,4 @@
+using ZalraRix.Istemci.Gercek;
 using ZalraRix.Istemci.Kaynaklar;
 using ZalraRix.Istemci.Sozlesmeler;
 using ZalraRix.Istemci.Hizmetler;
@@ -14,8 +15,8 @@ public sealed class AyarlarViewModel : ViewModelTabani
     private readonly IAyarDeposu _depo;
     private readonly IBaglantiYoneticisi _baglanti;
     private readonly IPencereHizmeti _pencere;
-    private readonly ZalraRix.Istemci.Gercek.IHizmetYonetimi _hizmetYon;
-    private readonly Func<bool, bool, ZalraRix.Istemci.Gercek.HizmetIstegi> _istek;
+    private readonly IHizmetYonetimi _hizmetYon;
+    private readonly Func<bool, bool, HizmetIstegi> _istek;
     private bool _gozetimsiz;
     private string _adres;
     private string _dil;
@@ -28,7 +29,7 @@ public sealed class AyarlarViewModel : ViewModelTabani
     public IReadOnlyList<DilSecenegi> Diller { get; } = new[] { new DilSecenegi("tr-TR", "Türkçe") };
 
     public AyarlarViewModel(IAyarDeposu depo, IBaglantiYoneticisi baglanti, IPencereHizmeti pencere,
-        ZalraRix.Istemci.Gercek.IHizmetYonetimi hizmetYon = null, Func<bool, bool, ZalraRix.Istemci.Gercek.HizmetIstegi> istek = null)
+        IHizmetYonetimi hizmetYon = null, Func<bool, bool, HizmetIstegi> istek = null)
     {
         _hizmetYon = hizmetYon;
         _istek = istek;
