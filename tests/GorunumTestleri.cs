@@ -49,8 +49,8 @@ public class GorunumTestleri
     private static string Gorunumler()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(d.FullName, "003_ZalraRixIstemci"))) d = d.Parent!;
-        return Path.Combine(d.FullName, "003_ZalraRixIstemci", "src", "Gorunumler");
+        while (!Directory.Exists(Path.Combine(d.FullName, "ZalraRix.Istemci"))) d = d.Parent!;
+        return Path.Combine(d.FullName, "ZalraRix.Istemci", "Gorunumler");
     }
 
     // ---------- XAML: every binding names a member of its view model, every text has its key ----------
