@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using ZalraRix.Motor.Sifreleme;
 
 namespace ZalraRix.Ortak;
 
@@ -9,7 +10,7 @@ public sealed record KaliciParolaKaydi(string Tuz, int Tur, string Anahtar)
     {
         // The iteration count is fixed at 100000 for new records; Tur is stored with each record,
         // so older records still check with their own count.
-        var p = ZalraRix.Motor.Sifreleme.HostParolasi.Olustur(parola, 100000);
+        var p = HostParolasi.Olustur(parola, HostParolasi.VarsayilanTur);
         return new KaliciParolaKaydi(
             Convert.ToBase64String(p.Tuz), p.Tur, Convert.ToBase64String(p.Anahtar));
     }
@@ -20,7 +21,7 @@ public sealed record KaliciParolaKaydi(string Tuz, int Tur, string Anahtar)
     public byte[] TuzBayt => Convert.FromBase64String(Tuz);
     public byte[] AnahtarBayt => Convert.FromBase64String(Anahtar);
 
-    public ZalraRix.Motor.Sifreleme.HostParolasi Parola() =>
+    public HostParolasi Parola() =>
         new(TuzBayt, Tur, AnahtarBayt);
 }
 
