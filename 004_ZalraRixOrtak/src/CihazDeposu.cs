@@ -39,7 +39,7 @@ public sealed class CihazDeposu
                 ? null : new CihazKimligi(d.Id, anahtar, d.Sunucu);
         }
         catch (Exception e) when (
-            e is System.IO.IOException or System.Text.Json.JsonException)
+            e is IOException or JsonException)
         {
             return null;
         }

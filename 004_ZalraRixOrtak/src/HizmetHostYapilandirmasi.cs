@@ -29,7 +29,7 @@ public sealed record HizmetHostYapilandirmasi(
             return s == null ? null : JsonSerializer.Deserialize<HizmetHostYapilandirmasi>(s);
         }
         catch (Exception e) when (
-            e is System.IO.IOException or System.Text.Json.JsonException)
+            e is IOException or JsonException)
         {
             return null;
         }

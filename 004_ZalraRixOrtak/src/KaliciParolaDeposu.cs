@@ -51,7 +51,7 @@ public sealed class KaliciParolaDeposu
             return s == null ? null : JsonSerializer.Deserialize<KaliciParolaKaydi>(s);
         }
         catch (Exception e) when (
-            e is System.IO.IOException or System.Text.Json.JsonException)
+            e is IOException or JsonException)
         {
             return null;
         }
