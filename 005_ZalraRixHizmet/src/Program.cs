@@ -17,10 +17,10 @@ static int Ap(string[] args)
     {
         case KomutTuru.Gecersiz:
             Console.Error.WriteLine(komut.Mesaj);
-            Console.Error.WriteLine("Kullanım: ZalraRix.Hizmet.exe kur|kaldir|baslat|durdur|sas-durum");
+            Console.Error.WriteLine(KomutAyristirici.Kullanim);
             return 2;
         case KomutTuru.Yardim:
-            Console.WriteLine("Kullanım: ZalraRix.Hizmet.exe kur|kaldir|baslat|durdur|sas-durum");
+            Console.WriteLine(KomutAyristirici.Kullanim);
             return 0;
         case KomutTuru.Kur:
         case KomutTuru.Kaldir:
@@ -54,7 +54,7 @@ static int Ap(string[] args)
     Func<HizmetHostYapilandirmasi?> hostYapilandirmasi = () => HizmetHostYapilandirmasi.Yukle(Yollar.HizmetHost);
     var builder = Host.CreateApplicationBuilder(args);
 
-    builder.Services.AddWindowsService(o => o.ServiceName = "ZalraRixHizmet");
+    builder.Services.AddWindowsService(o => o.ServiceName = KomutAyristirici.HizmetAdi);
     builder.Services.AddSingleton<ISaglikGunlugu, SaglikGunlugu>();
     builder.Services.AddSingleton<IOturumSaglayici, WtsOturumSaglayici>();
     builder.Services.AddSingleton<IYardimciDenetcisi>(new WindowsYardimciDenetcisi(null, null));

@@ -60,7 +60,7 @@ public static class HizmetKurulum
 
                 // Stops at the first failing sc command and returns its code. Commands that
                 // already ran are not undone.
-                foreach (var argumanlar in ZalraRix.Hizmet.Cekirdek.KomutAyristirici.KurulumKomutlari(hizmetYolu))
+                foreach (var argumanlar in KomutAyristirici.KurulumKomutlari(hizmetYolu))
                 {
                     var kod = Sc(argumanlar);
                     if (kod != 0) return kod;
@@ -71,12 +71,12 @@ public static class HizmetKurulum
             case KomutTuru.Kaldir:
                 // The stop result is ignored, so delete still runs when the service is already
                 // stopped.
-                Sc("stop", "ZalraRixHizmet");
-                return Sc("delete", "ZalraRixHizmet");
+                Sc("stop", KomutAyristirici.HizmetAdi);
+                return Sc("delete", KomutAyristirici.HizmetAdi);
             case KomutTuru.Baslat:
-                return Sc("start", "ZalraRixHizmet");
+                return Sc("start", KomutAyristirici.HizmetAdi);
             case KomutTuru.Durdur:
-                return Sc("stop", "ZalraRixHizmet");
+                return Sc("stop", KomutAyristirici.HizmetAdi);
             default:
                 return 1;
         }
