@@ -8,9 +8,9 @@ using Yollar = ZalraRix.Hizmet.Windows.Yollar;
 
 // Exit codes: 2 for an invalid command, 0 for help and status, the installer result for service
 // commands, and 0 once the host stops.
-return Ap(args);
+return Calistir(args);
 
-static int Ap(string[] args)
+static int Calistir(string[] args)
 {
     var komut = KomutAyristirici.Ayristir(args);
     switch (komut.Tur)
