@@ -35,8 +35,8 @@ public sealed class SurecBaslatici : ISurecBaslatici
         if (!File.Exists(_yardimciYolu))
             throw new FileNotFoundException("Yardımcı bulunamadı.", _yardimciYolu);
 
-        var belirteç = IntPtr.Zero;
-        var yazmaç = IntPtr.Zero;
+        var kaynakBelirtec = IntPtr.Zero;
+        var birincilBelirtec = IntPtr.Zero;
         var ortam = IntPtr.Zero;
         try
         {
@@ -44,20 +44,20 @@ public sealed class SurecBaslatici : ISurecBaslatici
             {
                 // Fails when no user is logged on in that session; the Win32Exception then carries
                 // the error.
-                if (!Native.WTSQueryUserToken((uint)oturumId, out belirteç))
+                if (!Native.WTSQueryUserToken((uint)oturumId, out kaynakBelirtec))
                     throw new Win32Exception();
             }
             else
             {
                 if (!Native.OpenProcessToken(System.Diagnostics.Process.GetCurrentProcess().Handle,
-                        10u /* TOKEN_DUPLICATE | TOKEN_QUERY */, out belirteç))
+                        10u /* TOKEN_DUPLICATE | TOKEN_QUERY */, out kaynakBelirtec))
                     throw new Win32Exception();
             }
 
             // CreateProcessAsUserW needs a primary token. The duplicate has full access, so its
             // session id can be changed.
-            if (!Native.DuplicateTokenEx(belirteç, 0xF01FFu /* TOKEN_ALL_ACCESS */, IntPtr.Zero,
-                    2 /* SecurityImpersonation */, 1 /* TokenPrimary */, out yazmaç))
+            if (!Native.DuplicateTokenEx(kaynakBelirtec, 0xF01FFu /* TOKEN_ALL_ACCESS */, IntPtr.Zero,
+                    2 /* SecurityImpersonation */, 1 /* TokenPrimary */, out birincilBelirtec))
                 throw new Win32Exception();
 
             if (kip == YardimciKipi.Sistem)
@@ -66,19 +66,19 @@ public sealed class SurecBaslatici : ISurecBaslatici
                 uint oturum = (uint)oturumId;
                 // The session id is set on the full duplicate first; the restricted token is then
                 // made from it.
-                if (!Native.SetTokenInformation(yazmaç, 12 /* TokenSessionId */, ref oturum, sizeof(uint)))
+                if (!Native.SetTokenInformation(birincilBelirtec, 12 /* TokenSessionId */, ref oturum, sizeof(uint)))
                     throw new Win32Exception();
-                if (!Native.CreateRestrictedToken(yazmaç, 1u /* DISABLE_MAX_PRIVILEGE */, 0,
+                if (!Native.CreateRestrictedToken(birincilBelirtec, 1u /* DISABLE_MAX_PRIVILEGE */, 0,
                         IntPtr.Zero, 0, IntPtr.Zero, 0, IntPtr.Zero, out var daralmis))
                     throw new Win32Exception();
                 // The unrestricted duplicate is closed before the swap, so the finally block
                 // closes only the restricted token.
-                Native.CloseHandle(yazmaç);
-                yazmaç = daralmis;
+                Native.CloseHandle(birincilBelirtec);
+                birincilBelirtec = daralmis;
             }
 
             // Belirteç ve boru adı, belirtecin ortam bloğuna eklenerek geçirilir.
-            if (!Native.CreateEnvironmentBlock(out ortam, yazmaç, false))
+            if (!Native.CreateEnvironmentBlock(out ortam, birincilBelirtec, false))
                 throw new Win32Exception();
             var env = EnvBloguEkle(ortam, (BelirtecOrtamAdi, belirtec), (BoruOrtamAdi, boruAdi));
             // The block already ends with two nulls; StringToHGlobalUni copies the embedded nulls
@@ -97,7 +97,7 @@ public sealed class SurecBaslatici : ISurecBaslatici
                 var satir = $"\"{_yardimciYolu}\" --hizmet-yardimci --kip={(kip == YardimciKipi.Sistem ? "sistem" : "kullanici")}";
                 // 0x08000400 is 0x08000000 (no window) plus 0x400 (Unicode environment). Without
                 // 0x400 the UTF-16 block would be read as ANSI.
-                if (!Native.CreateProcessAsUserW(yazmaç, null, satir, IntPtr.Zero, IntPtr.Zero, false,
+                if (!Native.CreateProcessAsUserW(birincilBelirtec, null, satir, IntPtr.Zero, IntPtr.Zero, false,
                         0x08000400u /* CREATE_NO_WINDOW | CREATE_UNICODE_ENVIRONMENT */,
                         ortamPtr, Path.GetDirectoryName(_yardimciYolu), ref bilgi, out var surec))
                     throw new Win32Exception();
@@ -114,8 +114,8 @@ public sealed class SurecBaslatici : ISurecBaslatici
             // Cleanup runs in reverse order of creation: environment block, duplicate or
             // restricted token, then the original token.
             if (ortam != IntPtr.Zero) Native.DestroyEnvironmentBlock(ortam);
-            if (yazmaç != IntPtr.Zero) Native.CloseHandle(yazmaç);
-            if (belirteç != IntPtr.Zero) Native.CloseHandle(belirteç);
+            if (birincilBelirtec != IntPtr.Zero) Native.CloseHandle(birincilBelirtec);
+            if (kaynakBelirtec != IntPtr.Zero) Native.CloseHandle(kaynakBelirtec);
         }
     }
 
