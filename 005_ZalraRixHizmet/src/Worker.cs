@@ -12,7 +12,7 @@ public sealed class Worker : BackgroundService
     public static readonly TimeSpan YoklamaAraligi = TimeSpan.FromSeconds(2);
     private readonly IHostAgent _ajan;
     private readonly IBaglantiKarari _karar;
-    private readonly OturumYoneticisi _oturum;
+    private readonly OturumYoneticisi _oturumYoneticisi;
     private readonly IOturumSaglayici _saglayici;
     private readonly ISaglikGunlugu _gunluk;
     private readonly YardimciKoprusu? _kopru;
@@ -22,7 +22,7 @@ public sealed class Worker : BackgroundService
     {
         _ajan = ajan;
         _karar = karar;
-        _oturum = oturum;
+        _oturumYoneticisi = oturum;
         _saglayici = saglayici;
         _gunluk = gunluk;
         _kopru = kopru;
@@ -64,7 +64,7 @@ public sealed class Worker : BackgroundService
                 try
                 {
                     var oturum = _saglayici.EtkinOturum();
-                    _oturum.Isle(oturum);
+                    _oturumYoneticisi.Isle(oturum);
                     _bekleyenGosterge?.OturumDegisti(oturum);
                 }
                 catch (Exception ex) { _gunluk.Hata("Oturum yoklaması başarısız.", ex); }
@@ -76,7 +76,7 @@ public sealed class Worker : BackgroundService
         {
             // This runs on every exit path, so the session is stopped even after an unexpected
             // exception.
-            _oturum.Durdur("Hizmet duruyor.");
+            _oturumYoneticisi.Durdur("Hizmet duruyor.");
             _gunluk.Bilgi("ZalraRix hizmeti durdu.");
         }
         // Agent faults and cancellation are absorbed so they do not surface from ExecuteAsync.

@@ -86,9 +86,9 @@ public sealed class OturumYoneticisi
         }
 
         // After Durdur, AktifOturum is null, so the first start always counts as a change.
-        var aktifYeniden = this.AktifOturum != oturum.OturumId || this.AktifKip != istenenKip;
+        var degisti = this.AktifOturum != oturum.OturumId || this.AktifKip != istenenKip;
 
-        if (aktifYeniden == false)
+        if (!degisti)
         {
             // A failed Baslat keeps session and mode but no process, so the next call retries
             // without counting toward the limit.
@@ -113,7 +113,7 @@ public sealed class OturumYoneticisi
         }
 
         // Even a dead process goes through Durdur, so its state is cleared before the new start.
-        this.Durdur(aktifYeniden ? "Oturum/kip değişti." : "Yeniden başlatma.");
+        this.Durdur(degisti ? "Oturum/kip değişti." : "Yeniden başlatma.");
         this.Baslat(oturum.OturumId, istenenKip.Value);
     }
 

@@ -137,10 +137,10 @@ public sealed class YardimciKoprusu
     {
         string? mevcut = null;
         CancellationTokenSource? kok = null;
-        using var zam = new PeriodicTimer(TimeSpan.FromSeconds(1));
+        using var zamanlayici = new PeriodicTimer(TimeSpan.FromSeconds(1));
         try
         {
-            while (await zam.WaitForNextTickAsync(iptal))
+            while (await zamanlayici.WaitForNextTickAsync(iptal))
             {
                 var ad = _oturumYoneticisi.AktifBoruAdi;
                 if (ad != mevcut)
@@ -177,15 +177,15 @@ public sealed class YardimciKoprusu
                 var sunucu = new BoruSunucu(ad, belirtec, sid, _gunluk);
                 await sunucu.CalistirAsync(SatirIsle, iptal, async gonder =>
                 {
-                    var yani = _yapilandirma();
-                    if (yani?.KaliciParola is null)
+                    var yapilandirma = _yapilandirma();
+                    if (yapilandirma?.KaliciParola is null)
                     {
                         // Kalıcı parola yoksa yapılandırma iletilmez ve kanal açılmaz.
                         _gunluk.Uyari("Hizmet yapılandırması/kalıcı parola yok; yardımcı oturum kabul etmez.");
                         return;
                     }
                     await gonder(YardimciIletisi.Kodla("YAPILANDIRMA",
-                        new YardimciYapilandirma(yani.Kimlik.Sunucu, yani.KaliciParola)));
+                        new YardimciYapilandirma(yapilandirma.Kimlik.Sunucu, yapilandirma.KaliciParola)));
                     // The channel is published only after YAPILANDIRMA is sent, so OturumBaslat
                     // and GonderVeBekle cannot reach a helper that lacks its configuration.
                     _gonder = gonder; // bağlantı kuruldu: iletim kanalı aç
