@@ -54,7 +54,7 @@ public sealed class Worker : BackgroundService
             }
         }, iptal);
 
-        var koprubasladi = _kopru is null ? Task.CompletedTask : Task.Run(() => _kopru!.CalistirAsync(iptal), iptal);
+        _ = _kopru is null ? Task.CompletedTask : Task.Run(() => _kopru!.CalistirAsync(iptal), iptal);
         using var yoklama = new PeriodicTimer(YoklamaAraligi);
         try
         {

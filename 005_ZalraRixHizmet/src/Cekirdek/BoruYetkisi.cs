@@ -50,8 +50,8 @@ public static class BoruYetkisi
             return false;
         }
 
-        var gelenBayt = System.Text.Encoding.UTF8.GetBytes(gelen);
-        var beklenenBayt = System.Text.Encoding.UTF8.GetBytes(beklenen);
+        var gelenBayt = Encoding.UTF8.GetBytes(gelen);
+        var beklenenBayt = Encoding.UTF8.GetBytes(beklenen);
 
         // A length mismatch returns false before any byte comparison. Only the content comparison
         // is constant-time; the length itself is not hidden.

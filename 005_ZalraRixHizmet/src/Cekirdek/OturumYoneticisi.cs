@@ -157,7 +157,7 @@ public sealed class OturumYoneticisi
             }
             catch (Exception ex)
             {
-                this.gunluk.Hata($"Yardımcı durdurulamadı.", ex);
+                this.gunluk.Hata("Yardımcı durdurulamadı.", ex);
             }
 
             this.gunluk.Bilgi($"Yardımcı durduruldu (pid={surec}): {neden}");

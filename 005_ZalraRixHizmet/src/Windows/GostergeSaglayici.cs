@@ -11,7 +11,7 @@ namespace ZalraRix.Hizmet.Windows;
 public sealed class GostergeSaglayici : IGostergeSaglayici, IBekleyenGostergeIsleyici
 {
     private readonly ISaglikGunlugu _gunluk;
-    private readonly Func<BaglantiIstegi, ZalraRix.Hizmet.Cekirdek.OturumBilgisi, bool>? _yardimciyaBildir;
+    private readonly Func<BaglantiIstegi, OturumBilgisi, bool>? _yardimciyaBildir;
     private readonly Action<BaglantiIstegi, string>? _baglantiyiKes;
     /// <summary>
     /// At most 32 requests wait for a login. Once the queue is full, Goster returns false, so a new
@@ -23,7 +23,7 @@ public sealed class GostergeSaglayici : IGostergeSaglayici, IBekleyenGostergeIsl
 
     public GostergeSaglayici(
         ISaglikGunlugu gunluk,
-        Func<BaglantiIstegi, ZalraRix.Hizmet.Cekirdek.OturumBilgisi, bool>? yardimciyaBildir = null,
+        Func<BaglantiIstegi, OturumBilgisi, bool>? yardimciyaBildir = null,
         Action<BaglantiIstegi, string>? baglantiyiKes = null)
     {
         _gunluk = gunluk;
@@ -33,13 +33,13 @@ public sealed class GostergeSaglayici : IGostergeSaglayici, IBekleyenGostergeIsl
 
     public int BekleyenSayisi { get { lock (_kilit) return _bekleyen.Count; } }
 
-    public bool Goster(BaglantiIstegi istek, ZalraRix.Hizmet.Cekirdek.OturumBilgisi? oturum)
+    public bool Goster(BaglantiIstegi istek, OturumBilgisi? oturum)
     {
         _gunluk.Bilgi("GOSTERGE: gözetimsiz bağlantı — teknisyen=" + istek.Teknisyen + " firma=" + istek.Firma);
 
         // Only an Etkin session can show the notice. A null or other-state session falls through
         // to the queue, and Goster then returns true while the notice is still pending.
-        if (oturum is not null && oturum.Durum == ZalraRix.Hizmet.Cekirdek.OturumDurumu.Etkin)
+        if (oturum is not null && oturum.Durum == OturumDurumu.Etkin)
         {
             if (!Bildir(istek, oturum))
             {
@@ -58,7 +58,7 @@ public sealed class GostergeSaglayici : IGostergeSaglayici, IBekleyenGostergeIsl
         return true;
     }
 
-    private bool Bildir(BaglantiIstegi istek, ZalraRix.Hizmet.Cekirdek.OturumBilgisi oturum)
+    private bool Bildir(BaglantiIstegi istek, OturumBilgisi oturum)
     {
         // If no helper callback was given, the notice counts as not shown, so a request in an
         // active session is always refused.
@@ -67,10 +67,10 @@ public sealed class GostergeSaglayici : IGostergeSaglayici, IBekleyenGostergeIsl
         catch (Exception ex) { _gunluk.Hata("Gösterge bildirimi başarısız.", ex); return false; }
     }
 
-    public void OturumDegisti(ZalraRix.Hizmet.Cekirdek.OturumBilgisi? oturum)
+    public void OturumDegisti(OturumBilgisi? oturum)
     {
         // Yalnız etkin oturum sinyalinde çalışır.
-        if (oturum is null || oturum.Durum != ZalraRix.Hizmet.Cekirdek.OturumDurumu.Etkin) return;
+        if (oturum is null || oturum.Durum != OturumDurumu.Etkin) return;
 
         (BaglantiIstegi, DateTime)[] bekleyenler;
         // The queue is copied and cleared under the lock, and the helper is called outside it, so

@@ -45,7 +45,7 @@ public sealed class WindowsYardimciDenetcisi : IYardimciDenetcisi
 
         // The full path resolves relative segments before the root comparison and the chain walk.
         var dosya = Path.GetFullPath(yardimciYolu);
-        if (!File.Exists(dosya)) throw new YardimciDenetimHatasi($"Yardımcı bulunamadı.");
+        if (!File.Exists(dosya)) throw new YardimciDenetimHatasi("Yardımcı bulunamadı.");
 
         // 1) yol zinciri: hiçbir düzeyde sembolik bağ/junction olmamalı.
         foreach (var duzey in Zincir(dosya, _kokler))
