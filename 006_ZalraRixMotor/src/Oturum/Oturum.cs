@@ -176,7 +176,7 @@ public abstract class OturumTabani : IAsyncDisposable
                 PanoAl(c.Veri);
                 break;
             // Frame types 0x40 through 0x49 all go to the file transfer manager.
-            case var tip when (byte)tip is >= 0x40 and <= 0x49:
+            case >= CerceveTipi.DosyaListeIste and <= CerceveTipi.DosyaAlIste:
                 // Dosya aktarım çerçeveleri
                 await Dosya.IsleAsync(c);
                 break;
