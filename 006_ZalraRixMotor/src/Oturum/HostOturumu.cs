@@ -31,7 +31,7 @@ public sealed class HostAyarlari
     /// <summary>Parola yokken true ise bağlantı geçerli bir oturum koduyla kurulur.</summary>
     public bool OturumKoduGerekli { get; set; } = true;
     /// <summary>Oturum kodu doğrulamasının tekrar sayısı.</summary>
-    public int OturumKoduTuru { get; set; } = 100_000;
+    public int OturumKoduTuru { get; set; } = ParolaDogrulama.OturumKoduTuru;
     /// <summary>Kodun üretildiği an — arayüz bunu host ekranında gösterir.</summary>
     public Action<OturumKodu>? OturumKoduUretildi { get; set; }
     /// <summary>Başlangıç ekran kalitesi (hatta göre uyarlama da yapılır).</summary>
@@ -122,7 +122,7 @@ public sealed class HostOturumu : OturumTabani
                 {
                     // A code is generated only when the caller supplies none, and it is handed to
                     // the UI before verification starts so it can be shown on the host screen.
-                    kod = OturumKodu.Uret(null, 8, null);
+                    kod = OturumKodu.Uret(null, OturumKodu.VarsayilanHane, null);
                     // A failing UI callback must not abort the handshake.
                     try { ayar.OturumKoduUretildi?.Invoke(kod); } catch { }
                 }

@@ -194,7 +194,7 @@ public sealed class HostBaglantisi : IAsyncDisposable
             BaglantiIstegiGeldi?.Invoke(istek);
 
             // Oturum kodu yalnızca parola tanımlı değilken ve kod isteniyorsa üretilir (8 karakter).
-            var kod = _ayar.Parola is null && _ayar.OturumKoduGerekli ? OturumKodu.Uret(null, 8) : null;
+            var kod = _ayar.Parola is null && _ayar.OturumKoduGerekli ? OturumKodu.Uret(null, OturumKodu.VarsayilanHane) : null;
 
             // The flag is cleared in finally even if a callback throws. Otherwise every later
             // request would be rejected.
