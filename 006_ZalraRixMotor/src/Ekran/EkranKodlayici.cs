@@ -87,7 +87,7 @@ public sealed class EkranKodlayici
         }
 
         // Bir satırdaki ardışık değişen dosemeleri tek dikdörtgende birleştir.
-        var dortgenler = new List<(int X, int Y, int G, int Y2)>();
+        var dortgenler = new List<(int X, int Y, int W, int H)>();
         for (int dy = 0; dy < dosemeY; dy++)
         {
             int dx = 0;
