@@ -18,7 +18,7 @@ namespace ZalraRix.Motor.Dosya
         /// <summary>
         /// Minimum free space that must remain after the write, 512 MiB by default.
         /// </summary>
-        public long AzamiMinBosAlan { get; init; } = 512L * 1024 * 1024;
+        public long AsgariBosAlan { get; init; } = 512L * 1024 * 1024;
         public long AzamiDosyaBoyutu { get; init; } = 8L * 1024 * 1024 * 1024;
         /// <summary>
         /// Replaceable so free space can be supplied without a real drive; the default reports 0 on
@@ -63,7 +63,7 @@ namespace ZalraRix.Motor.Dosya
             if (!UzerineYazma) tam = BenzersizAd(tam);
             // Example: 2 GiB free and a 1.6 GiB file leaves 0.4 GiB, below the 512 MiB minimum, so
             // it is refused.
-            if (BosAlan(tam) - boyut < AzamiMinBosAlan) throw new YolGuvenlikHatasi("Diskte yeterli boş alan yok.");
+            if (BosAlan(tam) - boyut < AsgariBosAlan) throw new YolGuvenlikHatasi("Diskte yeterli boş alan yok.");
             return tam;
         }
         /// <summary>
