@@ -51,7 +51,7 @@ internal static class Monitorler
 
         // Birincil ekran her zaman Ekran 1; sonra soldan sağa, yukarıdan aşağı sıra.
         l = l.OrderByDescending(x => x.Ekran.Birincil)
-             .ThenBy(x => (int)x.Ekran.X).ThenBy(x => (int)x.Ekran.Y).ToList();
+             .ThenBy(x => x.Ekran.X).ThenBy(x => x.Ekran.Y).ToList();
         // No equals the list index that Yakala takes as ekranNo, while the visible names count
         // from 1.
         for (int i = 0; i < l.Count; i++)
