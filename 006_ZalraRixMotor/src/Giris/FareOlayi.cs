@@ -24,8 +24,8 @@ public readonly record struct FareOlayi(
             r.I32(), r.I32(), r.I32());
         // The payload must be exactly 15 bytes with no bytes left over. Action must be 0 to 4 and
         // button 0 to 5; any other value is rejected.
-        if (r.Kalan != 0 || (byte)o.Eylem > 4
-            || (byte)o.Dugme > 5)
+        if (r.Kalan != 0 || o.Eylem > FareEylemi.YatayTekerlek
+            || o.Dugme > FareDugmesi.X2)
             throw new ProtokolHatasi("Fare çerçevesi geçersiz.");
         return o;
     }
