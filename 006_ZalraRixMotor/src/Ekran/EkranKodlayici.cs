@@ -111,7 +111,7 @@ public sealed class EkranKodlayici
         byte[] piksel = g.Piksel;
         // Each rectangle is written to its own slot, so the output order follows dortgenler, not
         // the order in which encoding finishes.
-        System.Threading.Tasks.Parallel.For(0, dortgenler.Count, i =>
+        Parallel.For(0, dortgenler.Count, i =>
         {
             var (x, y, w, h) = dortgenler[i];
             jpegler[i] = Jpeg.Kodla(piksel, stride, x, y, w, h, kalite);
@@ -205,7 +205,7 @@ public sealed class EkranCozucu
             throw new ProtokolHatasi("Boyut değişti ama anahtar kare gelmedi.");
 
         var t = Tuval;
-        System.Threading.Tasks.Parallel.For(0, parcalar.Count, i =>
+        Parallel.For(0, parcalar.Count, i =>
         {
             var (x, y, w, h, j) = parcalar[i];
             Jpeg.Coz(j, t, x, y, w, h);

@@ -15,7 +15,7 @@ public sealed class SentetikEkranKaynagi : IEkranKaynagi, IDisposable
 
     public string Ad               => "Sentetik";
     public int    KareSayisi       => _kare;
-    public System.Collections.Generic.IReadOnlyList<EkranBilgisiOgesi> Ekranlar()
+    public IReadOnlyList<EkranBilgisiOgesi> Ekranlar()
         => [new(0, "Sentetik 1", 0, 0, _g, _y, true)];
 
     private int _kare;

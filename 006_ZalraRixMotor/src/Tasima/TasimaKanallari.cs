@@ -6,9 +6,9 @@ namespace ZalraRix.Motor.Tasima
     /// <summary>
     /// Message-based byte channel; KapatAsync closes it separately from disposal.
     /// </summary>
-    public interface IByteKanali : System.IAsyncDisposable
+    public interface IByteKanali : IAsyncDisposable
     {
-        Task GonderAsync(System.ReadOnlyMemory<byte> mesaj, CancellationToken iptal = default);
+        Task GonderAsync(ReadOnlyMemory<byte> mesaj, CancellationToken iptal = default);
         Task<byte[]?> AlAsync(CancellationToken iptal = default);
         Task KapatAsync();
     }
