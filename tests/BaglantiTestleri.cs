@@ -16,7 +16,7 @@ using Metinler = ZalraRix.Istemci.Kaynaklar.Metinler;
 namespace ZalraRix.Testler;
 
 /// <summary>
-/// 003: the connection manager (host mode and connecting to an id) against the stand-in server,
+/// ZalraRix.Istemci: the connection manager (host mode and connecting to an id) against the stand-in server,
 /// with recording host and viewer interfaces in place of the WPF ones; the viewer's adapters
 /// between the engine and the session windows.
 /// </summary>

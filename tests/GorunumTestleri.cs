@@ -41,7 +41,7 @@ internal sealed class KayitliHizmet(bool sonuc) : IHizmetYonetimi
 }
 
 /// <summary>
-/// 003's windows: their XAML is read as plain XML and checked against the view models by
+/// ZalraRix.Istemci's windows: their XAML is read as plain XML and checked against the view models by
 /// reflection, and the view models' jobs run through the project's fakes; no WPF type is touched.
 /// </summary>
 public class GorunumTestleri

@@ -41,7 +41,7 @@ internal sealed class KayitciBaslatici : ISurecBaslatici
 }
 
 /// <summary>
-/// 005 (ZalraRix.Hizmet): the service's core, its policy file and the helper line protocol, through
+/// ZalraRix.Hizmet: the service's core, its policy file and the helper line protocol, through
 /// the service's own classes; Windows-only parts (SCM, WTS, pipes with ACLs) are not run.
 /// </summary>
 public class HizmetTestleri

@@ -12,7 +12,7 @@ using ZalraRix.Ortak;
 namespace ZalraRix.Testler;
 
 /// <summary>
-/// 003 (ZalraRix.Istemci): the client's start helpers, its command-line jobs and service layer,
+/// ZalraRix.Istemci: the client's start helpers, its command-line jobs and service layer,
 /// through its non-WPF classes; server calls go to the stand-in server on 127.0.0.1.
 /// </summary>
 public sealed class IstemciTestleri : IClassFixture<UzakSunucuFiksturu>

@@ -4,7 +4,7 @@ using ZalraRix.Oturum;
 namespace ZalraRix.Testler;
 
 /// <summary>
-/// 001 (ZalraRix.Oturum): the plain models and math behind the session windows; no WPF type is
+/// ZalraRix.Oturum: the plain models and math behind the session windows; no WPF type is
 /// touched.
 /// </summary>
 public class OturumTestleri

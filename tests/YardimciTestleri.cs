@@ -10,7 +10,7 @@ using BaglantiIstegi = ZalraRix.Hizmet.Cekirdek.BaglantiIstegi;
 namespace ZalraRix.Testler;
 
 /// <summary>
-/// 002 (ZalraRix.Yardimci): the helper's pipe loop against the service's own BoruSunucu and
+/// ZalraRix.Yardimci: the helper's pipe loop against the service's own BoruSunucu and
 /// YardimciKoprusu over a real named pipe, a recording IHostArayuzu in place of WpfHostArayuzu (H1–H3).
 /// </summary>
 public sealed class YardimciTestleri : IClassFixture<UzakSunucuFiksturu>, IDisposable

@@ -9,7 +9,7 @@ using MG = ZalraRix.Motor.Giris;
 
 namespace ZalraRix.Istemci.Hizmetler;
 
-// Motor (006) ile oturum pencereleri (001) arasındaki uyarlayıcılar. İki tarafın numaralandırmaları
+// Motor (ZalraRix.Motor) ile oturum pencereleri (ZalraRix.Oturum) arasındaki uyarlayıcılar. İki tarafın numaralandırmaları
 // aynı adları başka değerlerle taşır; her biri adıyla eşlenir, değeriyle asla.
 
 /// <summary>Oturumun dosya aktarım yöneticisini dosya aktarım penceresine sunar.</summary>

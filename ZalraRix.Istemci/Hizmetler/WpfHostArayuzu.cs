@@ -8,7 +8,7 @@ namespace ZalraRix.Istemci.Hizmetler;
 
 /// <summary>
 /// Host tarafının WPF arayüzü: bağlantı izni penceresi, bildirim ve bağlantı göstergesi. İstemci
-/// ve yardımcı (002) aynı sınıfı kullanır; her çağrı UI iş parçacığına aktarılır.
+/// ve yardımcı (ZalraRix.Yardimci) aynı sınıfı kullanır; her çağrı UI iş parçacığına aktarılır.
 /// </summary>
 public sealed class WpfHostArayuzu : IHostArayuzu
 {
